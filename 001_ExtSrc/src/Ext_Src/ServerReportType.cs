@@ -1,0 +1,9 @@
+namespace Agent.Constants
+{
+    public enum ServerReportType
+    {
+        StorageReport = 0,
+        FileInfoReport=1,
+        FolderPermissions=2
+    }
+}

@@ -1,0 +1,10 @@
+namespace Agent.Reports
+{
+    public class Folder : MonitorObject
+    {
+        public Folder(System.Collections.Hashtable folderInfo)
+            : base(folderInfo)
+        {
+        }
+    }
+}
