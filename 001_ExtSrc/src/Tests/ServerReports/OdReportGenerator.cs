@@ -1,6 +1,5 @@
 using Agent.Common;
 using Agent.Log;
-using Agent.Sql;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections;

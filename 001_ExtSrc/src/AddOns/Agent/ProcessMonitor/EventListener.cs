@@ -5,7 +5,6 @@ using Agent.Common;
 using Agent.Log;
 using System.IO;
 using Agent.Reports;
-using Agent.Conf;
 using Newtonsoft.Json;
 using Agent.Reports.Exclude;
 

@@ -1,6 +1,5 @@
 using System;
 using Agent.Common;
-using Agent.Conf;
 using Agent.Log;
 using Agent.Services;
 using System.Runtime.Remoting.Channels;

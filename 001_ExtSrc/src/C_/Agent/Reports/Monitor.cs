@@ -7,8 +7,6 @@ using System.Runtime.Remoting;
 using Agent.ProcessMonitor;
 using Agent.Log;
 using Agent.Common;
-using Agent.ServerComm;
-using Agent.Exception;
 
 namespace Agent.Reports
 {

@@ -11,6 +11,7 @@ using Agent.Reports.Exclude;
 
 namespace Agent.Reports.Exclude
 {
+    using File = System.IO.File;
     /*
      * Topic         :   Database of Exclude/Filters for events.
      */

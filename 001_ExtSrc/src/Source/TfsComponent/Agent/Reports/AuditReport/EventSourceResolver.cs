@@ -7,7 +7,6 @@ using Agent.ProcessMonitor;
 using System.Net;
 using System.Collections.Generic;
 using System.ServiceProcess;
-using Agent.Winsvc;
 
 namespace Agent.Reports.AuditReport
 {
