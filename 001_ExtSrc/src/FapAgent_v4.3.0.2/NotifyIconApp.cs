@@ -22,7 +22,7 @@ namespace Agent.StartUp
         private Thread iconThread;
         private static object syncRoot = new Object();
 
-        private const string ICON_PATH = @"D:\Workspace-MSVisualStudio\FAP\FAPAgent\appicon.ico";
+        private const string ICON_PATH = "appicon.ico";
         private const string ICON_TEXT = "FAP Agent";
         private const string MENU_ITEM_TEXT_1 = "Stop FileAuditPlus Agent";
         private const string ICON_BALON_TEXT_1 = "FileAuditPlus Agent Started...";

@@ -72,6 +72,8 @@ namespace Agent.StartUp
                 //  intializing device driver utils            
                 Agent.Common.DeviceDriverUtil.InitializeDeviceInfo();
                 Console.CancelKeyPress += new ConsoleCancelEventHandler(myHandler);               
+                FapConsoleListener.In.Listen();
+                NotifyIconApp.Instance.Show();
             }
             catch (Exception e)
             {

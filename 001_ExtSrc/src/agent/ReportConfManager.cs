@@ -236,7 +236,7 @@ namespace Agent.Reports
                             List<Hashtable> capShareList = JsonAPI.JsonArrayToHashtableList(capServerInfo["ALL_CONFIGURED_SHARES"].ToString());
                             long capServerId = (long)capServerInfo["capServerID"];
                             addServerIDForEachFolder(capShareList, capServerId, "capServerID");
-                            String filePath = "..\\conf\\clusterConfshares_" + capServerId + ".conf";
+                            String filePath = Path.Combine("..\\conf", "clusterConfshares_" + capServerId + ".conf");
                             FileAPI.CreateOrOverwriteFile(filePath, JsonAPI.ObjectToJsonString(capShareList));
                             ClusterCAPSharesList.Remove(capServerId);
                             ClusterCAPSharesList.Add(capServerId, capShareList);
@@ -351,7 +351,7 @@ namespace Agent.Reports
 
                         if (profileAsHashtable != null && profileAsHashtable.Contains("REPORTPROFILE_ID"))
                         {
-                            string profileFileLocation = dirLocation + "\\" + profileMgrTypeStr + "_" + (long)profileAsHashtable["REPORTPROFILE_ID"] + ".conf";
+                            string profileFileLocation = Path.Combine(dirLocation, profileMgrTypeStr + "_" + (long)profileAsHashtable["REPORTPROFILE_ID"] + ".conf");
                             if (updatedFileList.Contains(profileFileLocation))
                             {
                                 updatedFileList.Remove(profileFileLocation);
@@ -416,13 +416,13 @@ namespace Agent.Reports
                             if (profileMgrType == ProfileType.AlertProfile && hashtable.Contains("alertProfiles"))
                             {
                                 profileList = (JArray)hashtable["alertProfiles"];
-                                capDirLocation = ("..\\AlertProfiles\\cluster_" + hashtable["capServerID"]);
+                                capDirLocation = Path.Combine("..\\AlertProfiles", "cluster_" + hashtable["capServerID"]);
                                 directoriesList.Add(capDirLocation);
                             }
                             else if (profileMgrType == ProfileType.AuditProfile && hashtable.Contains("auditProfiles"))
                             {
                                 profileList = (JArray)hashtable["auditProfiles"];
-                                capDirLocation = ("..\\AuditProfiles\\cluster_" + hashtable["capServerID"]);
+                                capDirLocation = Path.Combine("..\\AuditProfiles", "cluster_" + hashtable["capServerID"]);
                                 directoriesList.Add(capDirLocation);
                             }   
                             updateFileAndMap(profileList,capDirLocation);

@@ -21,6 +21,7 @@ namespace Agent.StartUp
 		private const string	Dir_WIN_8	= @"\..\lib\WIN8";
 		private const string	Dir_WIN_8_1 = @"\..\lib\WIN8.1";
 		private const string	Dir_WIN_10  = @"\..\lib\WIN10";
+		private const string	Dir_UNIX    = @"\..\lib\UNIX";
 		
 		private const string	Env_Path	= "Path";
 		public static bool		DriverStatus = false;
@@ -58,7 +59,12 @@ namespace Agent.StartUp
 													Environment.OSVersion.Version.Build			+ ", " +
 													Environment.OSVersion.Version.Revision);
 
-			if(majorVer == 5)
+			if(Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				Logger.Default.Info("Identified OS :: UNIX, driver and Windows stand-ins");
+				driverPath = assemblyPath + Dir_UNIX;
+			}
+			else if(majorVer == 5)
 			{
 				Logger.Default.Info("Identified OS :: WXP");
 				driverPath = assemblyPath + Dir_WXP;
