@@ -27,10 +27,18 @@ if [ ! -d "$data" ]; then
 fi
 
 $stub install "$port"
-$stub serve "$port" "$data" > "$top/run/server.log" 2>&1 &
-server=$!
-trap 'kill $server 2>/dev/null || true' EXIT
-echo "FAP server stand-in on 127.0.0.1:$port (pid $server), its output in run/server.log"
+setsid $stub serve "$port" "$data" > "$top/run/server.log" 2>&1 &
+pids=$!
+trap 'kill $pids 2>/dev/null || true' EXIT
+echo "FAP server stand-in on 127.0.0.1:$port, its output in run/server.log"
+
+# an X display with a system tray for the tray icon (in sessions of their own, so that Ctrl+C reaches the agent only)
+rm -f "$top/run/display"
+setsid Xvfb -displayfd 3 -nolisten tcp 3> "$top/run/display" > /dev/null 2>&1 &
+pids="$pids $!"
+until [ -s "$top/run/display" ]; do sleep 0.1; done
+export DISPLAY=:$(cat "$top/run/display")
+if command -v trayer > /dev/null; then setsid trayer > /dev/null 2>&1 & pids="$pids $!"; fi
 
 cd "$top/bin"
-MONO_IOMAP=all xvfb-run -a mono FileAuditPlusAgent.exe
+MONO_IOMAP=all mono FileAuditPlusAgent.exe

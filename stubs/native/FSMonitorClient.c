@@ -2,7 +2,9 @@
  * In FAP_STANDIN_DIR it reads:
  *   drives.map      one drive a line, "C:\ = \Device\HarddiskVolume1": the volumes the driver knows
  *   events.jsonl    driver events, one JSON object a line, appended while the client runs
- * and keeps attached.volumes, the device paths of the volumes the agent attached to. */
+ * and keeps attached.volumes, the device paths of the volumes the agent attached to. As the real client's
+ * connection to the driver breaks when the FAPMonitor service stops, startClient returns when the service
+ * stand-in (services/FAPMonitor) is no longer Running, or on shutdownClientThreads. */
 #include "standin.h"
 #include <ctype.h>
 #include <strings.h>
@@ -88,7 +90,18 @@ uint32_t detachVolume(const wchar16 *volumeName)
     return 0;
 }
 
-/* blocks, handing each event appended to events.jsonl to the agent, until shutdownClientThreads */
+static int driver_running(void)
+{
+    char path[4096], status[32] = "";
+    standin_path(path, sizeof path, "services/FAPMonitor");
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    if (!fgets(status, sizeof status, f)) status[0] = 0;
+    fclose(f);
+    return strncmp(status, "Running", 7) == 0;
+}
+
+/* blocks, handing each event appended to events.jsonl to the agent, while the driver runs */
 int startClient(GetEventCallBack getEventCallback)
 {
     char path[4096];
@@ -101,7 +114,7 @@ int startClient(GetEventCallBack getEventCallback)
     size_t size = 1 << 16;
     char *line = malloc(size);
     shutdown_requested = 0;
-    while (!shutdown_requested) {
+    while (!shutdown_requested && driver_running()) {
         fseek(f, offset, SEEK_SET);
         while (fgets(line, (int)size, f) && strchr(line, '\n')) {
             offset = ftell(f);
