@@ -64,7 +64,7 @@ namespace FapServerStub
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
             Console.WriteLine("FAP server stand-in listening on 127.0.0.1:{0}, data in '{1}'", port, dataFolder);
-            int received = 0;
+            int received = Directory.GetFiles(Path.Combine(dataFolder, "received")).Length;
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();

@@ -110,7 +110,6 @@ int startClient(GetEventCallBack getEventCallback)
     if (!f) return -1;
     fseek(f, 0, SEEK_END);
     long offset = ftell(f);
-    EventCallBack callback = getEventCallback(1);
     size_t size = 1 << 16;
     char *line = malloc(size);
     shutdown_requested = 0;
@@ -120,6 +119,8 @@ int startClient(GetEventCallBack getEventCallback)
             offset = ftell(f);
             chomp(line);
             if (!*line) continue;
+            /* the agent's callback for this client thread, asked for each event as it may not keep it alive */
+            EventCallBack callback = getEventCallback(1);
             wchar16 *event16 = to_utf16(line);
             callback(event16);
             free(event16);

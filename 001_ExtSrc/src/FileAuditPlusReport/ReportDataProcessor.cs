@@ -107,7 +107,7 @@ namespace Agent.Reports.ServerReport
             try
             {
                 Monitor.Enter(syncDataDumpFileRW);
-                string filename = SchedulerDirPath + FilePrefix + this.ReportObject.GetReportGenerationID() + "_" + ServerReportManager.Instance._ReportGenerators[this.scheduleID].PacketCount + ".txt";
+                string filename = SchedulerDirPath + FilePrefix + this.ReportObject.GetReportGenerationID() + "_" + this.ReportObject.PacketCount + ".txt";
 
                 if (FileAPI.CreateOrOverwriteFile(filename, eventJsonStr))
                 {

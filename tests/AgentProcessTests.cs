@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using Agent.Constants;
+using Agent.StartUp;
+using Xunit;
+using File = System.IO.File;
+
+namespace FileAuditPlusAgent.Tests
+{
+    // The agent started as its users start it: AgentMain.Main from its bin folder, in a layout and stand-in folder of its own
+    public sealed class AgentProcess : IDisposable
+    {
+        private static readonly string Layout = AgentFixture.RunPath("process");
+        public static readonly string StandInDir = Path.Combine(Layout, "standins");
+        private readonly Process process;
+        private readonly ConcurrentQueue<string> output = new ConcurrentQueue<string>();
+
+        public AgentProcess()
+        {
+            if (Directory.Exists(Layout)) Directory.Delete(Layout, true);
+            foreach (string dir in new[] { "bin", "conf", "lib/UNIX", "standins/services" }) Directory.CreateDirectory(Path.Combine(Layout, dir));
+            foreach (string file in Directory.GetFiles(".").Where(f => f.EndsWith(".so") || f.EndsWith(".dll") || f.Contains("FileAuditPlusAgent.exe") || f.EndsWith(".ico")))
+            {
+                File.Copy(file, Path.Combine(Layout, "bin", Path.GetFileName(file)));
+            }
+            File.Copy(AgentFixture.RunPath("conf/logger.config"), Path.Combine(Layout, "conf", "logger.config"));
+            File.Copy(AgentFixture.RunPath("lib/UNIX/FAPMonitor.sys"), Path.Combine(Layout, "lib", "UNIX", "FAPMonitor.sys"));
+            File.Copy(Path.Combine(AgentFixture.StandInDir, "drives.map"), Path.Combine(StandInDir, "drives.map"));
+
+            ProcessStartInfo start = new ProcessStartInfo("mono", "FileAuditPlusAgent.exe")
+            {
+                WorkingDirectory = Path.Combine(Layout, "bin"), UseShellExecute = false,
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            start.EnvironmentVariables["FAP_STANDIN_DIR"] = StandInDir;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = new Process { StartInfo = start };
+            process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+            process.ErrorDataReceived += (sender, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            Assert.True(Logged("PrimaryInitialization Ended", 60), string.Join("\n", output));
+        }
+
+        public bool Logged(string text, int seconds = 20)
+        {
+            return AgentFixture.WaitFor(() => output.Any(line => line.Contains(text)), seconds);
+        }
+
+        public void WriteLine(string line)
+        {
+            process.StandardInput.WriteLine(line);
+            process.StandardInput.Flush();
+        }
+
+        public void CloseInput()
+        {
+            process.StandardInput.Close();
+        }
+
+        public bool Exited(int seconds)
+        {
+            return process.WaitForExit(seconds * 1000);
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited) process.Kill();
+        }
+    }
+
+    [Collection("agent")]
+    public class AgentProcessTests
+    {
+        private static bool clientChannel;
+
+        public AgentProcessTests(AgentFixture agent)
+        {
+        }
+
+        [Fact]
+        public void AgentStartsItsPartsAndSchedulesItsTasks()
+        {
+            using (AgentProcess agent = new AgentProcess())
+            {
+                Assert.True(agent.Logged("RemoteServer STARTED"));
+                Assert.True(agent.Logged("FapConsoleListener thread STARTED"));
+                Assert.True(agent.Logged("Task :: Id : 102,  Name : ReportProfileFetchTask"));
+                Assert.True(agent.Logged("'SCHEDULED' @") && agent.Logged("Task :: Id : 104,  Name : RunScheduledReportsTask"));
+                Assert.True(agent.Logged("driver service is UP and READY"));
+                Assert.False(agent.Exited(2));
+            }
+        }
+
+        [Fact]
+        public void ConsoleStopEndsTheAgentAndOtherLinesAreIgnored()
+        {
+            using (AgentProcess agent = new AgentProcess())
+            {
+                agent.WriteLine("FAP::START");
+                Assert.True(agent.Logged("PROCESSING msg :: FAP::START"));
+                Assert.False(agent.Exited(1));
+                agent.WriteLine(FapAgentConsoleMsg.STOP_AGENT);
+                Assert.True(agent.Exited(20));
+                Assert.Equal("Stopped", File.ReadAllText(Path.Combine(AgentProcess.StandInDir, "services", "FAPMonitor")));
+            }
+            using (AgentProcess agent = new AgentProcess())
+            {
+                agent.CloseInput();
+                Assert.True(agent.Logged("FapConsoleListener thread STOPPED"));
+                Assert.False(agent.Exited(2));
+            }
+        }
+
+        [Fact]
+        public void ServerMessagesAndShutdownArriveOverIpc()
+        {
+            if (!clientChannel)
+            {
+                ChannelServices.RegisterChannel(new IpcClientChannel(), false);
+                clientChannel = true;
+            }
+            using (AgentProcess agent = new AgentProcess())
+            {
+                RemoteMethods remote = (RemoteMethods)Activator.GetObject(typeof(RemoteMethods), "ipc://" + RemoteServer.PORT_NAME + "/" + RemoteServer.OBJECT_URI);
+                Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.TEST_COMMUNICATION, "{}"));
+                Assert.True(agent.Logged("RemoteMethods RECEIVED TEST_COMMUNICATION"));
+
+                remote.Shutdown();
+                Assert.True(agent.Logged("NativeListener Thread exited"));
+                Assert.True(agent.Logged("cluster event listener stopped"));
+                Assert.Equal("Stopped", File.ReadAllText(Path.Combine(AgentProcess.StandInDir, "services", "FAPMonitor")));
+            }
+        }
+    }
+}
