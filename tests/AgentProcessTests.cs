@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using Agent.Constants;
 using Agent.StartUp;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using File = System.IO.File;
 
@@ -20,10 +21,11 @@ namespace FileAuditPlusAgent.Tests
         private readonly Process process;
         private readonly ConcurrentQueue<string> output = new ConcurrentQueue<string>();
 
-        public AgentProcess()
+        public AgentProcess(Action<string> beforeStart = null)
         {
             if (Directory.Exists(Layout)) Directory.Delete(Layout, true);
             foreach (string dir in new[] { "bin", "conf", "lib/UNIX", "standins/services" }) Directory.CreateDirectory(Path.Combine(Layout, dir));
+            if (beforeStart != null) beforeStart(Layout);
             foreach (string file in Directory.GetFiles(".").Where(f => f.EndsWith(".so") || f.EndsWith(".dll") || f.Contains("FileAuditPlusAgent.exe") || f.EndsWith(".ico")))
             {
                 File.Copy(file, Path.Combine(Layout, "bin", Path.GetFileName(file)));
@@ -80,14 +82,28 @@ namespace FileAuditPlusAgent.Tests
     {
         private static bool clientChannel;
 
-        public AgentProcessTests(AgentFixture agent)
+        private readonly AgentFixture fixture;
+
+        public AgentProcessTests(AgentFixture fixture)
         {
+            this.fixture = fixture;
+        }
+
+        // the events of the last run, dumped to disk, are loaded and sent at the start
+        private static void LeaveDumps(string layout)
+        {
+            Directory.CreateDirectory(Path.Combine(layout, "EventDump"));
+            File.WriteAllText(Path.Combine(layout, "EventDump", "EventDump_3.txt"),
+                "{ \"Report_Data\": [ { \"OldFileName\": \"..\\\\VOLUME1\\\\FINANCE\\\\dumped-before-restart.xlsx\", \"ProfileID\": 7 } ], \"Meta_Data\": { \"SERVER_ID\": 5 } }");
+            Directory.CreateDirectory(Path.Combine(layout, "RawEventDump"));
+            File.WriteAllText(Path.Combine(layout, "RawEventDump", "RawEventDump_2.txt"), new JArray(
+                AgentFixture.DriverEvent(AccessType.Create, AgentFixture.Device + @"\FINANCE\raw-before-restart.xlsx").Replace(@"\", @"\\")).ToString());
         }
 
         [Fact]
-        public void AgentStartsItsPartsAndSchedulesItsTasks()
+        public void AgentStartsItsPartsSchedulesItsTasksAndSendsWhatItDumped()
         {
-            using (AgentProcess agent = new AgentProcess())
+            using (AgentProcess agent = new AgentProcess(LeaveDumps))
             {
                 Assert.True(agent.Logged("RemoteServer STARTED"));
                 Assert.True(agent.Logged("FapConsoleListener thread STARTED"));
@@ -95,6 +111,9 @@ namespace FileAuditPlusAgent.Tests
                 Assert.True(agent.Logged("'SCHEDULED' @") && agent.Logged("Task :: Id : 104,  Name : RunScheduledReportsTask"));
                 Assert.True(agent.Logged("driver service is UP and READY"));
                 Assert.False(agent.Exited(2));
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"]).EndsWith("dumped-before-restart.xlsx"))));
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"]).EndsWith("raw-before-restart.xlsx")
+                                                                                    && (long)r["ProfileID"] == 7)));
             }
         }
 

@@ -110,6 +110,7 @@ int startClient(GetEventCallBack getEventCallback)
     if (!f) return -1;
     fseek(f, 0, SEEK_END);
     long offset = ftell(f);
+    getEventCallback(1); /* the agent makes this client thread's listener */
     size_t size = 1 << 16;
     char *line = malloc(size);
     shutdown_requested = 0;
