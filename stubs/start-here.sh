@@ -40,5 +40,21 @@ until [ -s "$top/run/display" ]; do sleep 0.1; done
 export DISPLAY=:$(cat "$top/run/display")
 if command -v trayer > /dev/null; then setsid trayer > /dev/null 2>&1 & pids="$pids $!"; fi
 
+# as the service wrapper that runs the agent on Windows: the agent's standard input is handed the lines typed here, and
+# FAP::STOP once the agent's service is marked Stopped (the tray menu's stop) or at Ctrl+C (Mono sets up no Ctrl+C handler
+# for a program whose input is not a terminal); the service is Stopped when the agent ends
+service="$FAP_STANDIN_DIR/services/WelreRelFileAuditPlus -AgentService"
+console() {
+  trap 'echo FAP::STOP 2> /dev/null || true' INT
+  trap '' PIPE
+  local open=1 line
+  until [ "$(cat "$service")" = Stopped ]; do
+    if [ $open = 0 ]; then sleep 1
+    elif read -r -t 1 line; then echo "$line" 2> /dev/null || true
+    elif [ $? -le 128 ]; then open=0
+    fi
+  done
+  echo FAP::STOP 2> /dev/null || true
+}
 cd "$top/bin"
-MONO_IOMAP=all mono FileAuditPlusAgent.exe
+console | { trap '' INT; MONO_IOMAP=all mono FileAuditPlusAgent.exe || status=$?; echo Stopped > "$service"; exit ${status:-0}; }

@@ -112,11 +112,13 @@ namespace FileAuditPlusAgent.Tests
         public AgentFixture()
         {
             foreach (string dir in new[] { "AuditProfiles", "AlertProfiles", "ExcludeConf", "ServerReportProfiles", "ServerReportDump",
-                                           "ServerReportStatus", "SchedulerTasks", "RawEventDump", "EventDump", "standins", "VOLUME1", "logs" })
+                                           "ServerReportStatus", "SchedulerTasks", "RawEventDump", "EventDump", "standins", "VOLUME1", "logs", "registry" })
             {
                 if (Directory.Exists(Path.Combine(RunDir, dir))) Directory.Delete(Path.Combine(RunDir, dir), true);
             }
             Environment.SetEnvironmentVariable("FAP_STANDIN_DIR", StandInDir);
+            // a registry of the tests' own (Mono's HKEY_LOCAL_MACHINE folder), also for the agents they start: the machine's stays as it is
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RunPath("registry"));
             Directory.CreateDirectory(Path.Combine(StandInDir, "services"));
             Directory.CreateDirectory(Path.Combine(RunDir, "VOLUME1", "FINANCE", "2026"));
             Directory.CreateDirectory(Path.Combine(RunDir, "VOLUME1", "PROJECTS"));

@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using Agent.Constants;
 using Agent.StartUp;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using File = System.IO.File;
@@ -52,7 +53,12 @@ namespace FileAuditPlusAgent.Tests
 
         public bool Logged(string text, int seconds = 20)
         {
-            return AgentFixture.WaitFor(() => output.Any(line => line.Contains(text)), seconds);
+            return LoggedLine(line => line.Contains(text), seconds);
+        }
+
+        public bool LoggedLine(Func<string, bool> match, int seconds = 20)
+        {
+            return AgentFixture.WaitFor(() => output.Any(match), seconds);
         }
 
         public void WriteLine(string line)
@@ -107,13 +113,65 @@ namespace FileAuditPlusAgent.Tests
             {
                 Assert.True(agent.Logged("RemoteServer STARTED"));
                 Assert.True(agent.Logged("FapConsoleListener thread STARTED"));
-                Assert.True(agent.Logged("Task :: Id : 102,  Name : ReportProfileFetchTask"));
-                Assert.True(agent.Logged("'SCHEDULED' @") && agent.Logged("Task :: Id : 104,  Name : RunScheduledReportsTask"));
+                foreach (string task in new[] { "Id : 102,  Name : ReportProfileFetchTask", "Id : 104,  Name : RunScheduledReportsTask" })
+                {
+                    Assert.True(agent.LoggedLine(line => line.Contains("# STATE Change : 'SCHEDULED'") && line.Contains(task)), task);
+                }
                 Assert.True(agent.Logged("driver service is UP and READY"));
                 Assert.False(agent.Exited(2));
-                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"]).EndsWith("dumped-before-restart.xlsx"))));
-                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"]).EndsWith("raw-before-restart.xlsx")
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("dumped-before-restart.xlsx"))));
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("raw-before-restart.xlsx")
                                                                                     && (long)r["ProfileID"] == 7)));
+            }
+        }
+
+        [Fact]
+        public void AgentWithoutItsServerIdentityRegistersThroughItsStartAndSendsUnderIt()
+        {
+            string[] identity = { RegText.KEY_FAP_AGENT_ID, RegText.KEY_DOMAIN_ID, RegText.KEY_FAP_UID };
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WelreRel\FAP", true))
+            {
+                foreach (string name in identity) key.DeleteValue(name, false);
+            }
+            fixture.Server.Answers[AgentToServerMsgType.REQ_AGENT_SERVER_INFO] = "{ \"AgentId\": 6, \"DomainId\": 3, \"UID\": \"uid-6\" }";
+            try
+            {
+                using (AgentProcess agent = new AgentProcess())
+                {
+                    Assert.True(agent.Logged("AgentId/DomainId/UID not initialized"));
+                    // the scheduler runs task 100 at its first tick, a minute after the start
+                    Assert.True(agent.LoggedLine(line => line.Contains("# STATE Change : 'DO_NOT_EXIST'") && line.Contains("Id : 100,"), 90));
+                    Assert.Contains(AgentToServerMsgType.REQ_AGENT_SERVER_INFO, fixture.Server.Requests);
+                    File.AppendAllText(Path.Combine(AgentProcess.StandInDir, "events.jsonl"),
+                        AgentFixture.DriverEvent(AccessType.Create, AgentFixture.Device + @"\FINANCE\registered.xlsx") + "\n");
+                    Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("registered.xlsx")
+                                                                                        && (long)r["__meta"]["SERVER_ID"] == 6)));
+                }
+            }
+            finally
+            {
+                AgentFixture.WriteRegistry(fixture.Server.Port);
+            }
+        }
+
+        [Fact]
+        public void DriverOfAnOlderVersionIsUpgradedAndOfTheSameVersionKept()
+        {
+            Action<string> installed = layout => File.WriteAllText(Path.Combine(layout, "standins", "services", "FAPMonitor"), "Stopped");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\FAPMonitor"))
+            {
+                key.SetValue("Version", "4.0.0.0");
+            }
+            using (AgentProcess agent = new AgentProcess(installed))
+            {
+                Assert.True(agent.Logged("Installed driver version(4.0.0.0) is OLDER than setup version(4.3.0.2)"));
+                Assert.True(agent.Logged("driver service is UP and READY"));
+            }
+            using (AgentProcess agent = new AgentProcess(installed))
+            {
+                Assert.True(agent.Logged("Installed driver version(4.3.0.2) is SAME or NEWER than setup version(4.3.0.2)"));
+                Assert.True(agent.Logged("driver service is UP and READY"));
+                Assert.False(agent.Logged("Uninstalling Driver", 0));
             }
         }
 

@@ -100,12 +100,16 @@ namespace FileAuditPlusAgent.Tests
         [Theory]
         [InlineData("ImageFileName", Operations.IsEqual, @"..\VOLUME1\Windows\explorer.exe", true)]
         [InlineData("UserSID", Operations.NotEqual, "S-1-5-21-7-7-7-1001", false)]
+        [InlineData("UserSID", Operations.NotEqual, "S-1-5-21-7-7-7-1002", true)]
         [InlineData("FileTypeExtension", Operations.Contains, "XLS", true)]
         [InlineData("OldFileName", Operations.DoesNotContain, "budget", false)]
+        [InlineData("OldFileName", Operations.DoesNotContain, "payroll", true)]
         [InlineData("LocalPath", Operations.StartsWith, @"\Device\HarddiskVolume1\FINANCE", true)]
         [InlineData("ImageFileName", Operations.DoesNotStartWith, @"..\VOLUME1\Windows", false)]
+        [InlineData("ImageFileName", Operations.DoesNotStartWith, @"..\VOLUME1\Tools", true)]
         [InlineData("CurrentFileName", Operations.EndsWith, ".xlsx", true)]
         [InlineData("FileFolderName", Operations.DoesNotEndWith, ".xlsx", false)]
+        [InlineData("FileFolderName", Operations.DoesNotEndWith, ".docx", true)]
         [InlineData("UserSID", Operations.MatchesRegex, @"^S-1-5-21-(\d+-){3}1001$", true)]
         [InlineData("UserSID", Operations.MatchesRegex, "([", false)]
         public void ExcludeRuleOperatorsOnEventProperties(string rule, Operations condition, string value, bool excluded)
@@ -237,14 +241,21 @@ namespace FileAuditPlusAgent.Tests
             string stop = request.Replace("{ \"schedule_id\"", "{ \"stop\": true, \"schedule_id\"");
             Func<ReportGenerator.ReportStatus, bool> sent = status => agent.Server.AuditData.Any(p => (long?)p["Meta_Data"]["ReportGenerationID"] == 7100
                 && (long)p["Meta_Data"]["status"] == (long)status);
-            // a stop for a report that is not running changes nothing
-            Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, stop));
+            try
+            {
+                // a stop for a report that is not running changes nothing
+                Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, stop));
 
-            Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, request));
-            Assert.True(AgentFixture.WaitFor(() => sent(ReportGenerator.ReportStatus.RUNNING)));
-            Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, stop));
-            Assert.True(AgentFixture.WaitFor(() => sent(ReportGenerator.ReportStatus.ERROR)));
-            Assert.False(sent(ReportGenerator.ReportStatus.SUCCESS));
+                Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, request));
+                Assert.True(AgentFixture.WaitFor(() => sent(ReportGenerator.ReportStatus.RUNNING)));
+                Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT, stop));
+                Assert.True(AgentFixture.WaitFor(() => sent(ReportGenerator.ReportStatus.ERROR)));
+                Assert.False(sent(ReportGenerator.ReportStatus.SUCCESS));
+            }
+            finally
+            {
+                Directory.Delete(tree, true);
+            }
         }
 
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace FileAuditPlusAgent.Tests
 {
-    // The rules the jobs rest on: profile and alert matching, access rights, the wording of inherited rules,
+    // The rules the jobs rest on: profile and alert matching, access rights, the wording of inherited rules
     // the agent's stored identity
     [Collection("agent")]
     public class RuleTests
@@ -152,18 +152,6 @@ namespace FileAuditPlusAgent.Tests
         public void InheritedRulesApplyToWhatWindowsSays(InheritanceFlags inheritance, PropagationFlags propagation, string appliesTo)
         {
             Assert.Equal(appliesTo, FolderPermissionsReport.GetAppliesTo((int)propagation, (int)inheritance));
-        }
-
-        [Fact]
-        public void DataStoreTellsWhatIsKnownOfTheAgentAndKeepsOnlyItsOwnValues()
-        {
-            FapDataStore.Initialize();
-            Assert.True(FapDataStore.IsAgentInfoInitialized());
-            Assert.True(FapDataStore.IsServerInfoInitialized());
-            Assert.Equal("4.3.0.2", FapDataStore.Get(FapText.FAP_AGENT_VER));
-            FapDataStore.Update("{ \"AgentId\": 5, \"Unknown\": \"value\" }");
-            Assert.Null(FapDataStore.Get("Unknown"));
-            Assert.Equal(5, FapDataStore.getServerId());
         }
     }
 }

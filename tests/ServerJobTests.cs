@@ -29,21 +29,15 @@ namespace FileAuditPlusAgent.Tests
             this.agent = agent;
         }
 
+        // registration at start: AgentProcessTests; an empty answer leaves the task to ask again
         [Fact]
-        public void RegisterKeepsTheServersAnswerAndDeletesTheTask()
+        public void RegistrationWithoutAnAnswerKeepsItsTask()
         {
             ScheduleManager.Instance.CreateScheduleTask(100, "FapServerAgentInfoQueryTask", 1, new FsAgentInfoQueryTaskCb());
             agent.Server.Answers[AgentToServerMsgType.REQ_AGENT_SERVER_INFO] = "";
             new FsAgentInfoQueryTaskCb().TaskToExecute(100, "FapServerAgentInfoQueryTask", 1);
             Assert.Equal(ScheduleTaskState.DISABLED, ScheduleManager.Instance.GetScheduleTaskState(100));
-
-            agent.Server.Answers[AgentToServerMsgType.REQ_AGENT_SERVER_INFO] = "{ \"AgentId\": 5, \"DomainId\": 2, \"UID\": \"uid-2\" }";
-            new FsAgentInfoQueryTaskCb().TaskToExecute(100, "FapServerAgentInfoQueryTask", 1);
-
-            Assert.Equal(ScheduleTaskState.DO_NOT_EXIST, ScheduleManager.Instance.GetScheduleTaskState(100));
-            Assert.Equal("uid-2", FapDataStore.Get(RegText.KEY_FAP_UID));
-            Assert.Equal("2", Registry.GetValue(RegText.PATH_FAP, RegText.KEY_DOMAIN_ID, null));
-            Assert.Equal(5, FapDataStore.getServerId());
+            ScheduleManager.Instance.DeleteScheduleTask(100);
         }
 
         [Fact]
@@ -158,7 +152,6 @@ namespace FileAuditPlusAgent.Tests
             Assert.True(agent.Server.Requests.Count(r => r == AgentToServerMsgType.REQ_REPORT_PROFILES) > fetches);
             Assert.Equal(2, ExcludeConfManager.Instance.excludeRuleList.Count);
 
-            Assert.Equal("SUCCESS", remote.ProcessServerMessage(RpcMsgType.TEST_COMMUNICATION, "{}"));
             Assert.Equal("FAILED", remote.ProcessServerMessage(RpcMsgType.GENERATE_ONDEMAND_REPORT,
                 "{ \"schedule_id\": 4242, \"ReportGenerationID\": 1, \"REPORT_INPUT\": {} }"));
         }

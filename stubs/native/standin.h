@@ -1,5 +1,5 @@
-/* Shared helpers of the native stand-ins for the Windows DLLs the agent calls (see stubs/README in the
- * project README). Each stand-in keeps its state and reads its input in one folder, named by the
+/* Shared helpers of the native stand-ins for the Windows DLLs the agent calls (see the section
+ * "Stand-ins (stubs/)" of the project's README.md). Each stand-in keeps its state and reads its input in one folder, named by the
  * environment variable FAP_STANDIN_DIR (default ../run/standins, seen from the agent's bin folder).
  * Strings cross to and from the agent as UTF-16 (LPWStr), as on Windows. */
 #ifndef STANDIN_H
