@@ -98,6 +98,12 @@ namespace FileAuditPlusAgent.Tests
                 }
             }
         }
+
+        // the events the agent sent of a file, by the end of its name
+        public JObject[] RowsOf(string fileName)
+        {
+            return Rows.Where(r => ((string)r["OldFileName"] ?? "").EndsWith(fileName)).ToArray();
+        }
     }
 
     // The agent started in this process as Initializer starts it, on the stand-ins and a server responder

@@ -119,9 +119,8 @@ namespace FileAuditPlusAgent.Tests
                 }
                 Assert.True(agent.Logged("driver service is UP and READY"));
                 Assert.False(agent.Exited(2));
-                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("dumped-before-restart.xlsx"))));
-                Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("raw-before-restart.xlsx")
-                                                                                    && (long)r["ProfileID"] == 7)));
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.RowsOf("dumped-before-restart.xlsx").Any()));
+                Assert.True(AgentFixture.WaitFor(() => fixture.Server.RowsOf("raw-before-restart.xlsx").Any(r => (long)r["ProfileID"] == 7)));
             }
         }
 
@@ -144,8 +143,7 @@ namespace FileAuditPlusAgent.Tests
                     Assert.Contains(AgentToServerMsgType.REQ_AGENT_SERVER_INFO, fixture.Server.Requests);
                     File.AppendAllText(Path.Combine(AgentProcess.StandInDir, "events.jsonl"),
                         AgentFixture.DriverEvent(AccessType.Create, AgentFixture.Device + @"\FINANCE\registered.xlsx") + "\n");
-                    Assert.True(AgentFixture.WaitFor(() => fixture.Server.Rows.Any(r => ((string)r["OldFileName"] ?? "").EndsWith("registered.xlsx")
-                                                                                        && (long)r["__meta"]["SERVER_ID"] == 6)));
+                    Assert.True(AgentFixture.WaitFor(() => fixture.Server.RowsOf("registered.xlsx").Any(r => (long)r["__meta"]["SERVER_ID"] == 6)));
                 }
             }
             finally

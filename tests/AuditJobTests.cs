@@ -35,11 +35,6 @@ namespace FileAuditPlusAgent.Tests
             agent.Fetch(agent.Configuration);
         }
 
-        private JObject[] RowsOf(string fileName)
-        {
-            return agent.Server.Rows.Where(r => ((string)r["OldFileName"] ?? "").EndsWith(fileName)).ToArray();
-        }
-
         [Fact]
         public void DriverServiceIsInstalledStartedAndItsVolumeAttached()
         {
@@ -62,22 +57,22 @@ namespace FileAuditPlusAgent.Tests
                 AgentFixture.DriverEvent(AccessType.Create, Finance + "excluded.xlsx", image: AgentFixture.Device + @"\Tools\backup.exe"),
                 AgentFixture.DriverEvent(AccessType.Delete, Finance + "delete.xlsx"));
 
-            Assert.True(AgentFixture.WaitFor(() => RowsOf("delete.xlsx").Length == 2));
-            JObject create = RowsOf("create.xlsx").Single();
+            Assert.True(AgentFixture.WaitFor(() => agent.Server.RowsOf("delete.xlsx").Length == 2));
+            JObject create = agent.Server.RowsOf("create.xlsx").Single();
             Assert.Equal(7, (long)create["ProfileID"]);
             Assert.Equal(11, (long)create["FolderID"]);
             Assert.Equal(ActionConstant.FILE_FOLDER_CREATED, (long)create["ActionID"]);
             Assert.Equal(@"..\VOLUME1\FINANCE\create.xlsx", (string)create["OldFileName"]);
             Assert.Equal(@"\\FILESRV\Finance\create.xlsx", (string)create["NewSharePath"]);
             Assert.Equal(5, (long)create["__meta"]["SERVER_ID"]);
-            Assert.Equal(ActionConstant.FILE_FOLDER_MODIFIED, (long)RowsOf("write.xlsx").Single()["ActionID"]);
-            Assert.Equal(ActionConstant.FILE_FOLDER_RENAMED, (long)RowsOf("renamed.xlsx").Single()["ActionID"]);
-            Assert.Equal(ActionConstant.FILE_FOLDER_MOVED, (long)RowsOf("moved.xlsx").Single()["ActionID"]);
-            Assert.Equal(ActionConstant.FILE_FOLDER_PERMISSION_CHANGE, (long)RowsOf("permission.xlsx").Single()["ActionID"]);
-            Assert.Equal(new long[] { 7, 8 }, RowsOf("delete.xlsx").Select(r => (long)r["ProfileID"]).OrderBy(id => id));
-            Assert.Empty(RowsOf("outside.xlsx"));
-            Assert.Empty(RowsOf("system.xlsx"));
-            Assert.Empty(RowsOf("excluded.xlsx"));
+            Assert.Equal(ActionConstant.FILE_FOLDER_MODIFIED, (long)agent.Server.RowsOf("write.xlsx").Single()["ActionID"]);
+            Assert.Equal(ActionConstant.FILE_FOLDER_RENAMED, (long)agent.Server.RowsOf("renamed.xlsx").Single()["ActionID"]);
+            Assert.Equal(ActionConstant.FILE_FOLDER_MOVED, (long)agent.Server.RowsOf("moved.xlsx").Single()["ActionID"]);
+            Assert.Equal(ActionConstant.FILE_FOLDER_PERMISSION_CHANGE, (long)agent.Server.RowsOf("permission.xlsx").Single()["ActionID"]);
+            Assert.Equal(new long[] { 7, 8 }, agent.Server.RowsOf("delete.xlsx").Select(r => (long)r["ProfileID"]).OrderBy(id => id));
+            Assert.Empty(agent.Server.RowsOf("outside.xlsx"));
+            Assert.Empty(agent.Server.RowsOf("system.xlsx"));
+            Assert.Empty(agent.Server.RowsOf("excluded.xlsx"));
         }
 
         [Fact]
@@ -86,7 +81,7 @@ namespace FileAuditPlusAgent.Tests
             string sid = "S-1-5-21-7-7-7-3001";
             AgentFixture.AppendDriverEvents(AgentFixture.DriverEvent(AccessType.Delete, Finance + "alert1.txt", sid: sid),
                                             AgentFixture.DriverEvent(AccessType.Delete, Finance + "alert2.txt", sid: sid));
-            Assert.True(AgentFixture.WaitFor(() => RowsOf("alert2.txt").Any()));
+            Assert.True(AgentFixture.WaitFor(() => agent.Server.RowsOf("alert2.txt").Any()));
             Assert.DoesNotContain(agent.Server.Rows, r => (string)r["UserSID"] == sid && (long)r["ProfileID"] == 9);
 
             AgentFixture.AppendDriverEvents(AgentFixture.DriverEvent(AccessType.Delete, Finance + "alert3.txt", sid: sid));
@@ -151,8 +146,8 @@ namespace FileAuditPlusAgent.Tests
                 agent.Server.Up();
             }
             new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "FapServerAliveCheckTask", 1);
-            Assert.True(AgentFixture.WaitFor(() => RowsOf("dumped100.csv").Any() && Directory.GetFiles(dumps).Length == 0));
-            Assert.Equal(100, Enumerable.Range(1, 100).Count(n => RowsOf("dumped" + n + ".csv").Length == 1));
+            Assert.True(AgentFixture.WaitFor(() => agent.Server.RowsOf("dumped100.csv").Any() && Directory.GetFiles(dumps).Length == 0));
+            Assert.Equal(100, Enumerable.Range(1, 100).Count(n => agent.Server.RowsOf("dumped" + n + ".csv").Length == 1));
             Assert.True(AgentFixture.WaitFor(() => Directory.GetFiles(AgentFixture.RunPath("RawEventDump")).Length == 0));
         }
 

@@ -13,7 +13,6 @@ using Xunit;
 namespace FileAuditPlusAgent.Tests
 {
     // The rules the jobs rest on: profile and alert matching, access rights, the wording of inherited rules
-    // the agent's stored identity
     [Collection("agent")]
     public class RuleTests
     {
