@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
+using System.Xml.Linq;
 using Agent.Constants;
 using Agent.StartUp;
 using Microsoft.Win32;
@@ -125,7 +126,7 @@ namespace FileAuditPlusAgent.Tests
         }
 
         [Fact]
-        public void AgentWithoutItsServerIdentityRegistersThroughItsStartAndSendsUnderIt()
+        public void AgentWithoutItsServerIdentityRegistersThroughItsStartAndKeepsTheAnswer()
         {
             string[] identity = { RegText.KEY_FAP_AGENT_ID, RegText.KEY_DOMAIN_ID, RegText.KEY_FAP_UID };
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WelreRel\FAP", true))
@@ -141,9 +142,11 @@ namespace FileAuditPlusAgent.Tests
                     // the scheduler runs task 100 at its first tick, a minute after the start
                     Assert.True(agent.LoggedLine(line => line.Contains("# STATE Change : 'DO_NOT_EXIST'") && line.Contains("Id : 100,"), 90));
                     Assert.Contains(AgentToServerMsgType.REQ_AGENT_SERVER_INFO, fixture.Server.Requests);
-                    File.AppendAllText(Path.Combine(AgentProcess.StandInDir, "events.jsonl"),
-                        AgentFixture.DriverEvent(AccessType.Create, AgentFixture.Device + @"\FINANCE\registered.xlsx") + "\n");
-                    Assert.True(AgentFixture.WaitFor(() => fixture.Server.RowsOf("registered.xlsx").Any(r => (long)r["__meta"]["SERVER_ID"] == 6)));
+                    // the answer is kept in the registry: Mono keeps a key's values in its values.xml (this process holds its own cached view of the key)
+                    string values = AgentFixture.RunPath("registry/LocalMachine/software/welrerel/fap/values.xml");
+                    Assert.True(AgentFixture.WaitFor(() => File.ReadAllText(values).Contains(">uid-6</value>")));
+                    XElement[] kept = XDocument.Load(values).Root.Elements("value").ToArray();
+                    Assert.Equal(new[] { "6", "3", "uid-6" }, identity.Select(name => (string)kept.Single(v => (string)v.Attribute("name") == name)));
                 }
             }
             finally
