@@ -44,6 +44,34 @@ namespace FileAuditPlusAgent.Tests
         }
 
         [Fact]
+        public void DriverServiceStoppedOutsideTheAgentIsSeenAndStartedAgain()
+        {
+            Assert.True(FsMonitorService.IsServiceRunning());
+            File.WriteAllText(Path.Combine(AgentFixture.StandInDir, "services", "FAPMonitor"), "Stopped");
+            System.Threading.Thread.Sleep(1000); // the driver client stand-in sees the stopped driver and returns
+            try
+            {
+                Assert.False(FsMonitorService.IsServiceRunning());
+                Assert.True(FsMonitorService.StartService());
+                Assert.Equal("Running", AgentFixture.ServiceStatus("FAPMonitor"));
+            }
+            finally
+            {
+                FsMonitorService.StartService();
+                FsMonitor.StartNativeEventListner();
+            }
+        }
+
+        // the driver client asks for its thread's callback again and again: it gets the one the agent keeps alive
+        [Fact]
+        public void DriverClientAskingAgainGetsTheCallbackTheAgentKeeps()
+        {
+            FsMonitor.EventCallBack callback = FsMonitor.GetCallbackMethod(1);
+            Assert.Same(callback, FsMonitor.GetCallbackMethod(1));
+            Assert.Contains(FsMonitor.CallbackList, kept => ReferenceEquals(kept, callback));
+        }
+
+        [Fact]
         public void AuditedEventsReachTheServerWithTheirShareAndProfile()
         {
             AgentFixture.AppendDriverEvents(
@@ -123,6 +151,18 @@ namespace FileAuditPlusAgent.Tests
         }
 
         [Fact]
+        public void ExcludeConfigurationWithARuleThatCannotBeMadeLeavesTheRulesInForce()
+        {
+            ExcludeConfManager.Instance.UpdateConf(agent.Configuration.ToString());
+            JObject malformed = new JObject { ["EXCLUDE_CONFIGURATION"] = new JArray(new JObject { ["RULE"] = "UserSID", ["CONDITION"] = "equals", ["VALUE"] = "S-1-5-21-7-7-7-1001" }) };
+
+            ExcludeConfManager.Instance.UpdateConf(malformed.ToString());
+            Assert.Equal(2, ExcludeConfManager.Instance.excludeRuleList.Count);
+            Assert.Contains("backup.exe", File.ReadAllText(AgentFixture.RunPath(@"ExcludeConf/ExcludeConf.txt")));
+            Assert.True(ExcludeConf.Matches(AgentFixture.NewEvent(AgentFixture.DriverEvent(AccessType.Create, Finance + "kept.xlsx", image: AgentFixture.Device + @"\Tools\backup.exe"))));
+        }
+
+        [Fact]
         public void EventsAreDumpedWhileTheServerIsAwayAndSentOnceItIsBack()
         {
             string dumps = AgentFixture.RunPath("EventDump");
@@ -149,6 +189,32 @@ namespace FileAuditPlusAgent.Tests
             Assert.True(AgentFixture.WaitFor(() => agent.Server.RowsOf("dumped100.csv").Any() && Directory.GetFiles(dumps).Length == 0));
             Assert.Equal(100, Enumerable.Range(1, 100).Count(n => agent.Server.RowsOf("dumped" + n + ".csv").Length == 1));
             Assert.True(AgentFixture.WaitFor(() => Directory.GetFiles(AgentFixture.RunPath("RawEventDump")).Length == 0));
+        }
+
+        [Fact]
+        public void EventsThatCannotBeDumpedStayToBeSentOnceTheServerIsBack()
+        {
+            string dumps = AgentFixture.RunPath("EventDump");
+            var eventData = (System.Collections.Generic.Dictionary<long, ArrayList>)typeof(EventProcessor)
+                .GetField("eventDataTable", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            agent.Server.Down();
+            Directory.Delete(dumps, true);
+            File.WriteAllText(dumps, ""); // no dump file can be made
+            try
+            {
+                Messenger.Out.SendMessage(AgentToServerMsgType.REQ_EXCLUDE_CONF, null);
+                AgentFixture.AppendDriverEvents(Enumerable.Range(1, 100).Select(n => AgentFixture.DriverEvent(AccessType.Create, Finance + "undumped" + n + ".csv")).ToArray());
+                Assert.True(AgentFixture.WaitFor(() => eventData.Values.Sum(events => events.Count) >= 100));
+            }
+            finally
+            {
+                File.Delete(dumps);
+                Directory.CreateDirectory(dumps);
+                agent.Server.Up();
+            }
+            new FsAliveCheckTaskCb().TaskToExecute(SchedulerTaskId.FAP_SERVER_ALIVE_CHECK, "FapServerAliveCheckTask", 1);
+            Assert.True(AgentFixture.WaitFor(() => agent.Server.RowsOf("undumped100.csv").Any()));
+            Assert.Equal(100, Enumerable.Range(1, 100).Count(n => agent.Server.RowsOf("undumped" + n + ".csv").Length == 1));
         }
 
         [Fact]

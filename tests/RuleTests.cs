@@ -120,6 +120,14 @@ namespace FileAuditPlusAgent.Tests
             }
         }
 
+        // a share on a drive the driver has not named yet has no device path until it has
+        [Fact]
+        public void FolderOnADriveNotYetMappedHasNoDevicePath()
+        {
+            Assert.Null(DeviceDriverUtil.GetFolderDevicePathFromLocalPath(@"..\VOLUME9\SALES"));
+            Assert.Equal(AgentFixture.Device + @"\FINANCE", DeviceDriverUtil.GetFolderDevicePathFromLocalPath(@"..\VOLUME1\FINANCE"));
+        }
+
         [Fact]
         public void AccessRightsNameTheGrantedPermissionsAsWindowsDoes()
         {

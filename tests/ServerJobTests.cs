@@ -79,6 +79,77 @@ namespace FileAuditPlusAgent.Tests
             }
         }
 
+        private static JObject ClusterNode(long capServerId, string profilesKey, params long[] profileIds)
+        {
+            JObject node = new JObject { ["capServerID"] = capServerId, ["ALL_CONFIGURED_SHARES"] = new JArray() };
+            node[profilesKey] = new JArray(profileIds.Select(id => new JObject
+            {
+                ["REPORTPROFILE_ID"] = id, ["REPORTPROFILE_NAME"] = "cluster " + id, ["IS_ENABLED"] = true, ["ReportID"] = 650,
+                ["ALL_ACTIONS"] = true, ["ALL_FILETYPES"] = true, ["ALL_USERS"] = true, ["ALL_SHARES"] = true
+            }));
+            return node;
+        }
+
+        // each node of a cluster has its audit profiles, a node may send none or only alert profiles
+        [Fact]
+        public void ClusterConfigurationKeepsEachNodesProfilesAndDropsThoseOfANodeNoLongerSent()
+        {
+            try
+            {
+                JObject cluster = (JObject)agent.Configuration.DeepClone();
+                cluster["clusterConf"] = new JArray(ClusterNode(21, "auditProfiles", 70), ClusterNode(22, "alertProfiles"),
+                                                    ClusterNode(23, "auditProfiles"), ClusterNode(24, "auditProfiles", 71));
+                agent.Fetch(cluster);
+                Assert.Equal(new long[] { 7, 8, 70, 71 }, ReportProfileManager.Audit.GetProfiles().Keys.OrderBy(id => id));
+
+                cluster["clusterConf"] = new JArray(ClusterNode(24, "auditProfiles", 71));
+                agent.Fetch(cluster);
+                Assert.False(Directory.Exists(AgentFixture.RunPath(@"AuditProfiles/cluster_21")));
+                Assert.Equal(new long[] { 7, 8, 71 }, ReportProfileManager.Audit.GetProfiles().Keys.OrderBy(id => id));
+            }
+            finally
+            {
+                agent.Fetch(agent.Configuration);
+            }
+        }
+
+        [Fact]
+        public void MonthlyScheduleRunsOnItsDayOfTheMonth()
+        {
+            DateTime next = new Agent.Reports.ServerReport.MonthlyScheduler("{ \"date\": 15, \"hour\": 2 }").GetNextRunTime();
+            Assert.Equal(15, next.Day);
+            Assert.Equal(2, next.Hour);
+            Assert.True(next > DateTime.Now && next < DateTime.Now.AddMonths(1));
+        }
+
+        private class FailingTask : ScheduleTaskCallback
+        {
+            public void TaskToExecute(int taskId, string taskName, int interval)
+            {
+                throw new InvalidOperationException("the task's run fails");
+            }
+        }
+
+        [Fact]
+        public void TaskWhoseRunFailsIsScheduledAgain()
+        {
+            ScheduleManager.Instance.CreateAndEnableScheduleTask(556, "FailingTask", 1, new FailingTask());
+            try
+            {
+                Scheduler scheduler = (Scheduler)typeof(ScheduleManager).GetField("intervalScheduler", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .GetValue(ScheduleManager.Instance);
+                ScheduleTask task = ((System.Collections.Generic.Dictionary<int, ScheduleTask>)typeof(Scheduler)
+                    .GetField("schedulerTasks", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scheduler))[556];
+                // as the scheduler's timer runs it, on a thread of its own
+                typeof(Scheduler).GetMethod("TaskExecuteThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(scheduler, new object[] { task });
+                Assert.Equal(ScheduleTaskState.SCHEDULED, ScheduleManager.Instance.GetScheduleTaskState(556));
+            }
+            finally
+            {
+                ScheduleManager.Instance.DeleteScheduleTask(556);
+            }
+        }
+
         [Fact]
         public void ScheduledReportsSendTheirDataWithTheReportId()
         {

@@ -66,7 +66,7 @@ namespace Agent.Reports.ServerReport
             }
             catch (Exception ex)
             {
-                Logger.ServerReports.ErrorFormat("error while looping through " + folderPath, ex.ToString());
+                Logger.ServerReports.ErrorFormat("error while looping through {0} : {1}", folderPath, ex);
             }
 
         }
@@ -88,17 +88,17 @@ namespace Agent.Reports.ServerReport
                             Hashtable childResult = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);
                             lock (lockobj)
                                 reportObject.AccumulateChildDirectoryProperties(childResult, result);
+                        }
                     }
-                        FileInfo[] fileInfos = parentDirectory.GetFiles();
-                        if (monitorType != MonitorType.FoldersOnly)
-                            foreach (FileInfo fileInfo in fileInfos)
-                            {
-                                if (stopFlag)
-                                    throw new ThreadInterruptedException();
-                                reportObject.CheckCondition(fileInfo, inputMap, result);
-                            }
-
-                    }
+                    // the files of each folder reached, also at the last sublevel
+                    FileInfo[] fileInfos = parentDirectory.GetFiles();
+                    if (monitorType != MonitorType.FoldersOnly)
+                        foreach (FileInfo fileInfo in fileInfos)
+                        {
+                            if (stopFlag)
+                                throw new ThreadInterruptedException();
+                            reportObject.CheckCondition(fileInfo, inputMap, result);
+                        }
                 }
                 if (monitorType != MonitorType.FilesOnly)
                 {

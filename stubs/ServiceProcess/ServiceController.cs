@@ -1,7 +1,8 @@
 // Stand-in for System.ServiceProcess.ServiceController, the Windows Service Control Manager client, which
 // Mono does not implement. Compiled into the agent in place of the framework's when the build is not on
 // Windows (FileAuditPlusAgent.csproj). A service is the file FAP_STANDIN_DIR/services/<name> holding its
-// status (Running or Stopped); the Setupapi stand-in creates and removes the FAPMonitor one.
+// status (Running or Stopped); the Setupapi stand-in creates and removes the FAPMonitor one. As the framework's,
+// an instance keeps the status it read first until Refresh.
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -24,6 +25,7 @@ namespace System.ServiceProcess
     {
         private const int ERROR_SERVICE_DOES_NOT_EXIST = 1060;
         private readonly string serviceName;
+        private ServiceControllerStatus? status;
 
         public ServiceController(string name)
         {
@@ -39,22 +41,42 @@ namespace System.ServiceProcess
             }
         }
 
+        // as the framework's, the status read first is kept until Refresh (WaitForStatus refreshes)
         public ServiceControllerStatus Status
         {
             get
             {
-                if (!File.Exists(StateFile))
+                if (status == null)
                 {
-                    throw new InvalidOperationException("Service " + serviceName + " was not found on computer '.'.",
-                        new Win32Exception(ERROR_SERVICE_DOES_NOT_EXIST));
+                    status = ReadStatus();
                 }
-                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(StateFile).Trim());
+                return status.Value;
             }
+        }
+
+        public void Refresh()
+        {
+            status = null;
+        }
+
+        public void Close()
+        {
+            status = null;
+        }
+
+        private ServiceControllerStatus ReadStatus()
+        {
+            if (!File.Exists(StateFile))
+            {
+                throw new InvalidOperationException("Service " + serviceName + " was not found on computer '.'.",
+                    new Win32Exception(ERROR_SERVICE_DOES_NOT_EXIST));
+            }
+            return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(StateFile).Trim());
         }
 
         private void SetStatus(ServiceControllerStatus status)
         {
-            if (Status != status) // Status throws for a service that does not exist, as Windows does
+            if (ReadStatus() != status) // throws for a service that does not exist, as Windows does
             {
                 File.WriteAllText(StateFile, status.ToString());
             }
@@ -73,6 +95,7 @@ namespace System.ServiceProcess
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime end = DateTime.Now + timeout;
+            Refresh();
             while (Status != desiredStatus)
             {
                 if (DateTime.Now > end)
@@ -80,6 +103,7 @@ namespace System.ServiceProcess
                     throw new TimeoutException("Time out has expired and the operation has not been completed.");
                 }
                 Thread.Sleep(100);
+                Refresh();
             }
         }
     }

@@ -27,6 +27,7 @@ namespace Agent.Services
             {
                 try
                 {
+                    service.Refresh();
                     if (service.Status != ServiceControllerStatus.Running)
                     {
                         service.Start();
@@ -59,6 +60,7 @@ namespace Agent.Services
             errorCode = 0;
             try
             {
+                service.Refresh();
                 if (service.Status != ServiceControllerStatus.Stopped)
                 {
                     service.Stop();
@@ -90,6 +92,7 @@ namespace Agent.Services
             errorCode = 0;
             try
             {
+                service.Refresh();
                 ret = service.Status == ServiceControllerStatus.Running;
                 Logger.Driver.InfoFormat("STATUS of '{0}' driver service :: {1}", ServiceName, service.Status);
             }
@@ -116,6 +119,7 @@ namespace Agent.Services
             errorCode = 0;
             try
             {
+                service.Refresh();
                 var status = service.Status;
                 ret = true;
             }

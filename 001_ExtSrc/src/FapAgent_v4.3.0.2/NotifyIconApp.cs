@@ -63,17 +63,18 @@ namespace Agent.StartUp
 
                 // initializing the notifyIcon
                 notifyIcon = new NotifyIcon();
-                notifyIcon.Icon = new Icon(ICON_PATH);
                 notifyIcon.Text = ICON_TEXT;
                 notifyIcon.BalloonTipTitle = ICON_TEXT;
                 notifyIcon.BalloonTipText = ICON_BALON_TEXT_1;
                 notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
                 notifyIcon.ContextMenuStrip = rightClickMenu;
                 notifyIcon.Click += new EventHandler(NotifyIcon_Click);
+                // the icon beside the exe, whatever the working directory; last, so that text and menu are set without it
+                notifyIcon.Icon = new Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ICON_PATH));
             }
             catch (Exception e)
             {
-                Console.WriteLine("\nException ----------{0}", e.Message);
+                Logger.Default.ErrorFormat("EXCEPTION :: NotifyIconApp :: {0}", e);
             }
         }
 
@@ -100,6 +101,7 @@ namespace Agent.StartUp
                 if (iconThread != null)
                 {
                     iconThread.Abort();
+                    iconThread = null;
                 }
                 IconVisible = false;
             }
@@ -160,6 +162,10 @@ namespace Agent.StartUp
             catch (Exception e)
             {
                 Logger.Default.ErrorFormat("EXCEPTION :: NotifyIconApp.StopFapAgentService :: {0}", e);
+            }
+            finally
+            {
+                serviceController.Close();
             }
         }
     }

@@ -110,14 +110,20 @@ namespace Agent.Schedule
 
         public int AddAndEnableScheduleTask(int taskId, string taskName, int intervalMins, ScheduleTaskCallback callback)
         {
-            AddScheduleTask(taskId, taskName, intervalMins, callback);
+            if (AddScheduleTask(taskId, taskName, intervalMins, callback) == -1)
+            {
+                return -1;
+            }
             EnableScheduleTask(taskId);
             return taskId;
         }
 
         public int AddAndEnableScheduleTask(ScheduleTask task)
         {
-            AddScheduleTask(task);
+            if (AddScheduleTask(task) == -1)
+            {
+                return -1;
+            }
             EnableScheduleTask(task.TaskId);
             return task.TaskId;
         }
@@ -214,11 +220,14 @@ namespace Agent.Schedule
 
         public ScheduleTaskState GetScheduleTaskState(int taskId)
         {
-            if (!schedulerTasks.ContainsKey(taskId))
+            lock (schedulerTasksLock)
             {
-                return ScheduleTaskState.DO_NOT_EXIST;
+                if (!schedulerTasks.ContainsKey(taskId))
+                {
+                    return ScheduleTaskState.DO_NOT_EXIST;
+                }
+                return schedulerTasks[taskId].State;
             }
-            return schedulerTasks[taskId].State;
         }
 
 
@@ -300,32 +309,50 @@ namespace Agent.Schedule
 
         private void TaskExecuteThread(ScheduleTask task)
         {
-            task.State = ScheduleTaskState.RUNNING;
-            task.LastRunStartTime = DateTime.Now;
-            LogScheduleTaskStateChange(task);
+            lock (schedulerTasksLock)
+            {
+                // disabled or deleted since it was picked to run
+                if (task.State != ScheduleTaskState.SCHEDULED)
+                {
+                    return;
+                }
+                task.State = ScheduleTaskState.RUNNING;
+                task.LastRunStartTime = DateTime.Now;
+                LogScheduleTaskStateChange(task);
+            }
 
             // calling task's callback
-            task.Callback.TaskToExecute(task.TaskId, task.TaskName, task.IntervalMins);
+            try
+            {
+                task.Callback.TaskToExecute(task.TaskId, task.TaskName, task.IntervalMins);
+            }
+            catch (Exception e)
+            {
+                Logger.Scheduler.ErrorFormat("EXCEPTION :: Scheduler.TaskExecuteThread :: {0}", e);
+            }
 
             task.LastRunEndTime = DateTime.Now;
 
-            // delete check
-            if (task.State == ScheduleTaskState.RUNNING_DELETE_REQ)
+            lock (schedulerTasksLock)
             {
-                task.State = ScheduleTaskState.SCHEDULED;
-                schdManager.DeleteScheduleTask(task.TaskId);
-            }
-            // disable check
-            else if (task.State == ScheduleTaskState.RUNNING_DISABLE_REQ)
-            {
-                task.State = ScheduleTaskState.DISABLED;
-            }
-            else
-            {
-                task.State = ScheduleTaskState.SCHEDULED;
-            }
+                // delete check
+                if (task.State == ScheduleTaskState.RUNNING_DELETE_REQ)
+                {
+                    task.State = ScheduleTaskState.SCHEDULED;
+                    schdManager.DeleteScheduleTask(task.TaskId);
+                }
+                // disable check
+                else if (task.State == ScheduleTaskState.RUNNING_DISABLE_REQ)
+                {
+                    task.State = ScheduleTaskState.DISABLED;
+                }
+                else
+                {
+                    task.State = ScheduleTaskState.SCHEDULED;
+                }
 
-            LogScheduleTaskStateChange(task);
+                LogScheduleTaskStateChange(task);
+            }
         }
 
         // printing the log

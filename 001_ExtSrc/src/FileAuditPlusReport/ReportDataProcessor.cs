@@ -90,7 +90,7 @@ namespace Agent.Reports.ServerReport
                         DumpEvent(dataToBeSent);
                     }
                 }
-                else if (!Messenger.Out.IsChannelAlive)
+                else if (dataToBeSent != null && !Messenger.Out.IsChannelAlive)
                 {
                     Logger.Event.InfoFormat("ReportDataProcessor : EXCEPTION :: Event data can't be sent to FapServer, dumping to file...");
                     DumpEvent(dataToBeSent);

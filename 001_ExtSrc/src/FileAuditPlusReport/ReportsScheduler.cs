@@ -94,7 +94,7 @@ namespace Agent.Reports.ServerReport
 
         public MonthlyScheduler(string _scheduleInfo)  : base(_scheduleInfo) 
         {
-            NextRunTime = DateTime.Now.Date.Subtract(new TimeSpan(System.DateTime.Now.Day - 1, 0, 0, 0)).AddDays(Date).AddHours(Hour);
+            NextRunTime = DateTime.Now.Date.Subtract(new TimeSpan(System.DateTime.Now.Day - 1, 0, 0, 0)).AddDays(Date - 1).AddHours(Hour);
             
             if (NextRunTime.CompareTo(DateTime.Now) < 0)
             {
@@ -104,7 +104,9 @@ namespace Agent.Reports.ServerReport
 
         public override DateTime SetNextRunTime() 
         {
-            NextRunTime = NextRunTime.AddMonths(1);
+            // from the first of the next month, so that a day cut to a short month's end is not kept
+            NextRunTime = NextRunTime.Date.AddDays(1 - NextRunTime.Day).AddMonths(1);
+            NextRunTime = NextRunTime.AddDays(Math.Min(Date, DateTime.DaysInMonth(NextRunTime.Year, NextRunTime.Month)) - 1).AddHours(Hour);
             return NextRunTime;
         }
     }

@@ -30,7 +30,11 @@ namespace Agent.StartUp
                 dotNetVersion = 2;
             }
 
-            String dllPath = "..\\lib\\Net" + dotNetVersion + ".0\\" + args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+            String dllPath = "..\\lib\\Net" + dotNetVersion + ".0\\" + new System.Reflection.AssemblyName(args.Name).Name + ".dll";
+            if (!File.Exists(dllPath))
+            {
+                return null; // not one of the lib folder's: the runtime goes on as without this handler
+            }
             Console.WriteLine("\nLoading {0} DLL", args.Name);
             System.Reflection.Assembly loadedAssembly = System.Reflection.Assembly.LoadFrom(dllPath);
             Console.WriteLine("\nLoaded {0} DLL successfully!\n", args.Name);

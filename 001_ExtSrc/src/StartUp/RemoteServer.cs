@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Security.Principal;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
@@ -22,7 +24,11 @@ namespace Agent.StartUp
 
         public static void StartRemoteServer()
         {
-            ChannelServices.RegisterChannel(new IpcChannel(PORT_NAME), false);
+            // only the local administrators (and services) may call the agent's methods
+            Hashtable properties = new Hashtable();
+            properties["portName"] = PORT_NAME;
+            properties["authorizedGroup"] = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null).Translate(typeof(NTAccount)).Value;
+            ChannelServices.RegisterChannel(new IpcChannel(properties, null, null), false);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(RemoteMethods), OBJECT_URI, WellKnownObjectMode.SingleCall);
             Logger.Default.InfoFormat("RemoteServer STARTED at ipc://{0}/{1}", PORT_NAME, OBJECT_URI);
         }

@@ -379,7 +379,7 @@ namespace Agent.Reports
                     DeleteProfileFromMap(profileId);
                 }
             }
-            else if(profileList!= null && !profileList.HasValues)
+            else if(profileList!= null && !profileList.HasValues && Directory.Exists(dirLocation))
             {
                 ArrayList updatedFileList = new ArrayList(Directory.GetFiles(dirLocation));
                 foreach (string filepath in updatedFileList)
@@ -425,7 +425,10 @@ namespace Agent.Reports
                                 capDirLocation = Path.Combine("..\\AuditProfiles", "cluster_" + hashtable["capServerID"]);
                                 directoriesList.Add(capDirLocation);
                             }   
-                            updateFileAndMap(profileList,capDirLocation);
+                            if (capDirLocation != null)
+                            {
+                                updateFileAndMap(profileList,capDirLocation);
+                            }
 
                         }
 
@@ -496,6 +499,11 @@ namespace Agent.Reports
                     Logger.ReportConfig.InfoFormat(directories);
                     if (!directoriesList.Contains(directories))
                     {
+                        // the profiles of a cluster node no longer configured go with its folder
+                        foreach (string fileName in Directory.GetFiles(directories))
+                        {
+                            DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(fileName.LastIndexOf("_") + 1, fileName.LastIndexOf(".") - fileName.LastIndexOf("_") - 1)));
+                        }
                         FileAPI.DeleteDirectory(directories);
                     }
                 }
@@ -658,7 +666,6 @@ namespace Agent.Reports
                 Logger.ReportConfig.InfoFormat("UPDATING profile conf to file '{0}', ProfileMgrType : {1}", filePath, profileMgrTypeStr);
                 lock (fileRWLock)
                     status = FileAPI.CreateOrOverwriteFile(filePath, profileAsJsonStr);
-                status = true;
             }
             catch (Exception e)
             {
@@ -695,7 +702,6 @@ namespace Agent.Reports
                 Logger.ReportConfig.InfoFormat("DELETING profile conf file '{0}', ProfileMgrType : {1}", filePath, profileMgrTypeStr);
                 lock (fileRWLock)
                     status = FileAPI.DeleteFile(filePath);
-                status = true;
             }
             catch (Exception e)
             {

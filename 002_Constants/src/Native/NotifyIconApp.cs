@@ -11,7 +11,7 @@ namespace Agent.StartUp
 {
    public sealed class NotifyIconApp : ApplicationContext
    {
-      const string ICON_PATH = @"D:\Workspace-MSVisualStudio\FAP\FAPAgent\appicon.ico";
+      const string ICON_PATH = "appicon.ico";
       const string ICON_TEXT = "FAP Agent";
       const string MENU_ITEM_TEXT_1 = "Stop FileAuditPlus Agent";
       const string ICON_BALON_TEXT_1 = "FileAuditPlus Agent Started...";
@@ -61,17 +61,18 @@ namespace Agent.StartUp
 
             //Creating Notify Icon 
             notifyIcon = new NotifyIcon();
-            notifyIcon.Icon = new Icon(ICON_PATH);
             notifyIcon.Text = ICON_TEXT;
             notifyIcon.BalloonTipTitle = ICON_TEXT;
             notifyIcon.BalloonTipText = ICON_BALON_TEXT_1;
             notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
             notifyIcon.ContextMenuStrip = rightClickMenu;
             notifyIcon.Click += NotifyIcon_Click;
+            // the icon beside the exe, whatever the working directory; last, so that text and menu are set without it
+            notifyIcon.Icon = new Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ICON_PATH));
          }
          catch (Exception e)
          {
-            Console.WriteLine("\nException ----------{0}", e.Message);
+            Logger.Default.ErrorFormat("EXCEPTION :: NotifyIconApp :: {0}", e);
          }
       }
 
@@ -98,6 +99,7 @@ namespace Agent.StartUp
             if (iconThread != null)
             {
                iconThread.Abort();
+               iconThread = null;
             }
             IconVisible = false;
          }
@@ -161,6 +163,10 @@ namespace Agent.StartUp
          catch (Exception e)
          {
             Logger.Default.ErrorFormat("EXCEPTION :: NotifyIconApp.StopFapAgentService :: {0}", e);
+         }
+         finally
+         {
+            service.Close();
          }
       }
    }

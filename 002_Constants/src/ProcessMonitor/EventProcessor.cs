@@ -61,17 +61,18 @@ namespace Agent.ProcessMonitor
                 }
                 AuditProfiles = new Dictionary<long, object>(ReportProfileManager.Audit.GetProfiles());
                 AlertProfiles = new Dictionary<long, object>(ReportProfileManager.Alert.GetProfiles());
-
-                for (int n = 0; n < maxThreadCount; n++)
-                {
-                    EventProcessor eprocessor = new EventProcessor();
-                    System.Threading.Thread etProcessThread = new System.Threading.Thread(eprocessor.ProcessEvents);
-                    etProcessThread.Start();
-                }
             }
             catch (System.Exception ep)
             {
-                Console.WriteLine(ep);
+                Logger.Event.ErrorFormat("EXCEPTION :: EventProcessor initialization :: {0}", ep);
+            }
+
+            // the processing threads start all the same: the profiles come again with the next update
+            for (int n = 0; n < maxThreadCount; n++)
+            {
+                EventProcessor eprocessor = new EventProcessor();
+                System.Threading.Thread etProcessThread = new System.Threading.Thread(eprocessor.ProcessEvents);
+                etProcessThread.Start();
             }
         }
         public static void UpdateProfiles()
@@ -108,9 +109,9 @@ namespace Agent.ProcessMonitor
                 }
                 evtData.Add(evt.eventMap);
 
-                if (evtData.Count >= 100)
+                // kept in memory, to be sent from there, when they can't be dumped
+                if (evtData.Count >= 100 && DumpEvent(serverID, evtData))
                 {
-                    DumpEvent(serverID, evtData);
                     evtData = new ArrayList();
                     eventDataTable[serverID] = evtData;
                 }
@@ -149,7 +150,7 @@ namespace Agent.ProcessMonitor
             filesTobeSentCounter++;
         }
 
-        public static void DumpEvent(string eventJsonStr)
+        public static bool DumpEvent(string eventJsonStr)
         {
             string fileName = null;
             lock (syncEventDumpFileRW)
@@ -160,14 +161,16 @@ namespace Agent.ProcessMonitor
                     Logger.Event.InfoFormat("## DUMPING EventData into file '{0}'", fileName);
                     AddFileToQueue(fileName);
                     filesTobeSentCounter++;
+                    return true;
                 }
                 else
                 {
                     Logger.Event.ErrorFormat("EXCEPTION :: Failed to dump file '{0}'", fileName);
                 }
             }
+            return false;
         }
-        public static void DumpEvent(long serverID, ArrayList auditData)
+        public static bool DumpEvent(long serverID, ArrayList auditData)
         {
             Hashtable eventDataMap = new Hashtable();
             eventDataMap.Add("Report_Data", auditData);
@@ -175,7 +178,7 @@ namespace Agent.ProcessMonitor
             meta_data.Add("SERVER_ID", serverID);
             eventDataMap.Add("Meta_Data", meta_data);
             string eventDataJsonStr = JsonAPI.HashtableToJsonString(eventDataMap);
-            DumpEvent(eventDataJsonStr);
+            return DumpEvent(eventDataJsonStr);
         }
 
        private static void AddFileToQueue(string fileName)
@@ -254,7 +257,7 @@ namespace Agent.ProcessMonitor
            }
            catch (Exception e)
            {
-               Console.WriteLine(e.StackTrace);
+               Logger.Event.ErrorFormat("EXCEPTION :: EventProcessor.GetEvents :: {0}", e);
            }
            return eventDataJsonStr;
        }

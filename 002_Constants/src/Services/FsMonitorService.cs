@@ -25,6 +25,7 @@ namespace Agent.Services
          {
             try
             {
+               service.Refresh();
                if (service.Status != ServiceControllerStatus.Running)
                {
                   service.Start();
@@ -57,6 +58,7 @@ namespace Agent.Services
          errorCode = 0;
          try
          {
+            service.Refresh();
             if (service.Status != ServiceControllerStatus.Stopped)
             {
                service.Stop();
@@ -88,6 +90,7 @@ namespace Agent.Services
          errorCode = 0;
          try
          {
+            service.Refresh();
             ret = (service.Status == ServiceControllerStatus.Running);
             Logger.Driver.InfoFormat("STATUS of '{0}' driver service :: {1}", ServiceName, service.Status);
          }
@@ -113,6 +116,7 @@ namespace Agent.Services
          errorCode = 0;
          try
          {
+            service.Refresh();
             ServiceControllerStatus status = service.Status;
             ret = true;
          }

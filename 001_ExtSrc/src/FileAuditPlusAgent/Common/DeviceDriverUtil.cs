@@ -57,7 +57,7 @@ namespace Agent.Common
             {
                 Logger.Default.InfoFormat("getDosDeviceName of {0}", localPath);
                 localPath = localPath.ToUpper();
-                dosPath = GetDriveDevicePathFromLocalPath(localPath);
+                dosPath = GetDriveDevicePathFromLocalPath(localPath) ?? throw new KeyNotFoundException(localPath);
             }
             catch (Exception e)
             {
@@ -130,22 +130,25 @@ namespace Agent.Common
         {
             string device = null;
             string matchedKey = null;
-            foreach (KeyValuePair<string, string> kvp in DeviceNameToDosDeviceName)
+            lock (syncObj)
             {
-                if (folderPath.ToUpper().StartsWith(kvp.Key.ToUpper()))
+                foreach (KeyValuePair<string, string> kvp in DeviceNameToDosDeviceName)
                 {
-                    if (matchedKey != null)
+                    if (folderPath.ToUpper().StartsWith(kvp.Key.ToUpper()))
                     {
-                        if (matchedKey.Length < kvp.Key.Length)
+                        if (matchedKey != null)
+                        {
+                            if (matchedKey.Length < kvp.Key.Length)
+                            {
+                                matchedKey = kvp.Key;
+                                device = kvp.Value;
+                            }
+                        }
+                        else
                         {
                             matchedKey = kvp.Key;
                             device = kvp.Value;
                         }
-                    }
-                    else
-                    {
-                        matchedKey = kvp.Key;
-                        device = kvp.Value;
                     }
                 }
             }
@@ -159,26 +162,32 @@ namespace Agent.Common
             string finalPath = null;
             string device = null;
             string matchedKey = null;
-            foreach (KeyValuePair<string, string> kvp in DeviceNameToDosDeviceName)
+            lock (syncObj)
             {
-                if (folderPath.ToUpper().StartsWith(kvp.Key.ToUpper()))
+                foreach (KeyValuePair<string, string> kvp in DeviceNameToDosDeviceName)
                 {
-                    if (device != null)
+                    if (folderPath.ToUpper().StartsWith(kvp.Key.ToUpper()))
                     {
-                        if (matchedKey.Length < kvp.Key.Length)
+                        if (device != null)
+                        {
+                            if (matchedKey.Length < kvp.Key.Length)
+                            {
+                                matchedKey = kvp.Key;
+                                device = kvp.Value;
+                            }
+                        }
+                        else
                         {
                             matchedKey = kvp.Key;
                             device = kvp.Value;
                         }
                     }
-                    else
-                    {
-                        matchedKey = kvp.Key;
-                        device = kvp.Value;
-                    }
                 }
             }
-            finalPath = System.Text.RegularExpressions.Regex.Replace(folderPath, Regex.Escape(matchedKey), device, RegexOptions.IgnoreCase);
+            if (matchedKey != null)
+            {
+                finalPath = System.Text.RegularExpressions.Regex.Replace(folderPath, Regex.Escape(matchedKey), device, RegexOptions.IgnoreCase);
+            }
             Logger.FolderConfig.InfoFormat("DeviceDriverUtil:GetFolderDevicePathFromLocalPath {0} --> {1} ", folderPath, finalPath);
             return finalPath;
         }

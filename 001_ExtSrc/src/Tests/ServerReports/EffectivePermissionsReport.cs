@@ -153,6 +153,9 @@ namespace Agent.Reports.ServerReport.OndemandReport
         [DllImport("authz.dll", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
         static extern bool AuthzFreeResourceManager(
           [In()] IntPtr hAuthzResourceManager);
+        [DllImport("authz.dll", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true)]
+        static extern bool AuthzFreeHandle(
+          [In()] IntPtr hAccessCheckResults);
 
 
         public const Int32 MAXIMUM_ALLOWED = 0x02000000;
@@ -291,6 +294,8 @@ namespace Agent.Reports.ServerReport.OndemandReport
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(pStaticGroupSids);
                 if (pszGroupSids != System.IntPtr.Zero)
                     System.Runtime.InteropServices.Marshal.FreeHGlobal(pszGroupSids);
+                if (refResults != IntPtr.Zero)
+                    AuthzFreeHandle(refResults);
                 if (hClientContext != IntPtr.Zero)
                     AuthzFreeContext(hClientContext);
                 if (hRM != IntPtr.Zero)

@@ -201,6 +201,11 @@ namespace Agent.Reports.ServerReport.OndemandReport
 
             var sb = new StringBuilder(512);
             int result = GetFinalPathNameByHandle(handle.DangerousGetHandle(), sb, sb.Capacity, 0);
+            if (result > sb.Capacity) // too small: the answer is the size it needs
+            {
+                sb = new StringBuilder(result);
+                result = GetFinalPathNameByHandle(handle.DangerousGetHandle(), sb, sb.Capacity, 0);
+            }
             if (result == 0)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 

@@ -139,6 +139,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
                 {
                     Console.WriteLine(e.ToString());
                     Logger.ServerReports.ErrorFormat(e.ToString());
+                    return false;
                 }
                 finally
                 {
@@ -148,6 +149,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
             else
             {
                 Logger.ServerReports.ErrorFormat("ERROR: " + stat.ToString());
+                return false;
             }
             return true;
         }

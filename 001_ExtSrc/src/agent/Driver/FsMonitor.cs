@@ -63,7 +63,8 @@ namespace Agent.Native
             
             if (EventListeners.ContainsKey((ulong)threadID))
             {
-                eventCallBack = new FsMonitor.EventCallBack(EventListeners[(ulong)threadID].EventCallbackFromNative);
+                // the delegate made for this thread at first, which CallbackList keeps from the collector
+                eventCallBack = CallbackList.Find(callback => callback.Target == EventListeners[(ulong)threadID]);
             }
             else
             {
@@ -98,7 +99,7 @@ namespace Agent.Native
             }
             catch (Exception ex)
             {
-                Console.WriteLine((object)ex);
+                Logger.Driver.ErrorFormat("EXCEPTION :: FsMonitor.NativeListener :: {0}", ex);
             }
         }
 

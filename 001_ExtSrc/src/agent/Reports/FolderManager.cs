@@ -145,8 +145,8 @@ namespace Agent.Reports
 			MonitorObject monitorObject;
 			lock (FolderManager.syncRWFolderMap)
 			{
-				monitorObject = FolderManager.folderMap[folderId];
-				Logger.FolderConfig.InfoFormat("REMOVING folder '{0}' from profile {1}", monitorObject.GetDosDevicePath(), profileId);
+				FolderManager.folderMap.TryGetValue(folderId, out monitorObject);
+				Logger.FolderConfig.InfoFormat("REMOVING folder '{0}' from profile {1}", monitorObject?.GetDosDevicePath(), profileId);
 				
                 if (monitorObject != null)
 				{
@@ -201,13 +201,13 @@ namespace Agent.Reports
                     if (!caselessList.Contains(drive))
                         detachList.Add(drive);
                 }
-            }
 
 
-            foreach (var drive in detachList)
-            {
-                Logger.FolderConfig.InfoFormat("# Volumes to be detached : >> Volume : {0}", drive);
-                driveList.Remove(drive);
+                foreach (var drive in detachList)
+                {
+                    Logger.FolderConfig.InfoFormat("# Volumes to be detached : >> Volume : {0}", drive);
+                    driveList.Remove(drive);
+                }
             }
             return detachList;
         }

@@ -46,7 +46,7 @@ namespace Agent.Common
             {
                 Logger.Default.InfoFormat("getDosDeviceName of {0}",localPath);
                 localPath = localPath.ToUpper();
-                dosDevicePath = GetDriveDevicePathFromLocalPath(localPath);
+                dosDevicePath = GetDriveDevicePathFromLocalPath(localPath) ?? throw new KeyNotFoundException(localPath);
             }
             catch (Exception ex)
             {
@@ -125,22 +125,25 @@ namespace Agent.Common
         {
             string devicePath = null;
             string maxKey = null;
-            foreach (KeyValuePair<string, string> driveDevicePathPairs in DeviceNameToDosDeviceName)
+            lock (syncObj)
             {
-                if (folderPath.ToUpper().StartsWith(driveDevicePathPairs.Key.ToUpper()))
+                foreach (KeyValuePair<string, string> driveDevicePathPairs in DeviceNameToDosDeviceName)
                 {
-                    if (maxKey != null)
+                    if (folderPath.ToUpper().StartsWith(driveDevicePathPairs.Key.ToUpper()))
                     {
-                        if (maxKey.Length < driveDevicePathPairs.Key.Length)
+                        if (maxKey != null)
+                        {
+                            if (maxKey.Length < driveDevicePathPairs.Key.Length)
+                            {
+                                maxKey = driveDevicePathPairs.Key;
+                                devicePath = driveDevicePathPairs.Value;
+                            }
+                        }
+                        else
                         {
                             maxKey = driveDevicePathPairs.Key;
                             devicePath = driveDevicePathPairs.Value;
                         }
-                    }
-                    else
-                    {
-                        maxKey = driveDevicePathPairs.Key;
-                        devicePath = driveDevicePathPairs.Value;
                     }
                 }
             }
@@ -152,27 +155,33 @@ namespace Agent.Common
             string devicePath = null;
             string driveLetter = null;
             string maxKey = null;
-            foreach (KeyValuePair<string, string> drivePathPair in DeviceNameToDosDeviceName)
+            lock (syncObj)
             {
-                if (folderPath.ToUpper().StartsWith(drivePathPair.Key.ToUpper()))
+                foreach (KeyValuePair<string, string> drivePathPair in DeviceNameToDosDeviceName)
                 {
-                    if (driveLetter != null)
+                    if (folderPath.ToUpper().StartsWith(drivePathPair.Key.ToUpper()))
                     {
-                        if (maxKey.Length < drivePathPair.Key.Length)
+                        if (driveLetter != null)
+                        {
+                            if (maxKey.Length < drivePathPair.Key.Length)
+                            {
+                                maxKey = drivePathPair.Key;
+                                driveLetter = drivePathPair.Value;
+                            }
+                        }
+                        else
                         {
                             maxKey = drivePathPair.Key;
                             driveLetter = drivePathPair.Value;
                         }
                     }
-                    else
-                    {
-                        maxKey = drivePathPair.Key;
-                        driveLetter = drivePathPair.Value;
-                    }
                 }
             }
-            devicePath = Regex.Replace(folderPath, Regex.Escape(maxKey), driveLetter,
-                RegexOptions.IgnoreCase);
+            if (maxKey != null)
+            {
+                devicePath = Regex.Replace(folderPath, Regex.Escape(maxKey), driveLetter,
+                    RegexOptions.IgnoreCase);
+            }
             Logger.FolderConfig.InfoFormat("DeviceDriverUtil:GetFolderDevicePathFromLocalPath {0} --> {1} ", folderPath, devicePath);
             return devicePath;
         }
@@ -183,7 +192,8 @@ namespace Agent.Common
             Logger.Default.InfoFormat("Initializing device info...");
             foreach (DriveInfo drive in allDrives)
             {
-                Drives.Add(drive.Name);
+                if (!Drives.Contains(drive.Name))
+                    Drives.Add(drive.Name);
                 drive.Name.TrimEnd(charArr);
                 FsMonitor.ListDevices(FsMonitor.GetDOSDevicePathCallBack,
                     drive.Name);

@@ -256,6 +256,7 @@ namespace Agent.ProcessMonitor
             catch (Exception err)
             {
                 Logger.Event.ErrorFormat("EXCEPTION :: EventListener.GetFileEvents :: {0}", err);
+                events.Clear(); // none of a dump file that is not read whole: it stays and is loaded at the next start
             }
             return events;
         }

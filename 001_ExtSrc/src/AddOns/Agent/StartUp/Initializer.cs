@@ -182,6 +182,7 @@ namespace Agent.StartUp
 
                 // start remaining schedule tasks on FAP Server Comm thread
                 StartInitialScheduleTasks();
+                success = true;
             }
             catch(Exception err)
             {
@@ -190,7 +191,6 @@ namespace Agent.StartUp
 
             Logger.Default.InfoFormat("------------------------ * PrimaryInitialization Ended * ------------------------");
 
-            success = true;
             return success;
         }
 

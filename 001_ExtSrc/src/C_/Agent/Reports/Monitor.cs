@@ -99,7 +99,7 @@ namespace Agent.Reports
                 dosDevicePath = DeviceDriverUtil.GetFolderDevicePathFromLocalPath(localPath);
             }catch(System.Exception e){
                 Logger.FolderConfig.InfoFormat("Exception : {0}  ",e);
-                dosDevicePath ="\\\\Error\\";
+                dosDevicePath = null;
             }
             Logger.FolderConfig.InfoFormat("CREATED folder object :: LocalPath : {0} :: DosDevicePath : {1}",localPath, dosDevicePath);
 

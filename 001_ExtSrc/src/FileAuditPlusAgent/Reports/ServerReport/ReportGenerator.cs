@@ -212,15 +212,16 @@ namespace Agent.Reports.ServerReport
                 }
             TrialRun = false;
 
-            String configFilePath = "..\\ServerReportStatus\\\\SCH_" + SchedulerID + ".txt";
-            Agent.Common.FileAPI.OverwriteFile(configFilePath, Agent.Common.JsonAPI.HashtableToJsonString(ReportConf));
-
             List<long> reportDataTableOnDisk = new List<long>(reportDataTable.Keys);
             foreach (long currKey in reportDataTableOnDisk) {
                 Logger.ServerReports.InfoFormat("" + currKey);
                 ProcessCollectedData(currKey);
                 }
             dumpCount = DataProcessor.filesTobeSentCounter;
+            ReportConf["DumpCount"] = dumpCount;
+
+            String configFilePath = "..\\ServerReportStatus\\\\SCH_" + SchedulerID + ".txt";
+            Agent.Common.FileAPI.OverwriteFile(configFilePath, Agent.Common.JsonAPI.HashtableToJsonString(ReportConf));
             }
 
         public void Run()
@@ -393,7 +394,7 @@ namespace Agent.Reports.ServerReport
             }
             catch (Exception e)
                 {
-                Logger.ServerReports.ErrorFormat("error while looping through " + folderPath, e.ToString());
+                Logger.ServerReports.ErrorFormat("error while looping through {0} : {1}", folderPath, e);
                 }
             }
 
@@ -423,18 +424,19 @@ namespace Agent.Reports.ServerReport
                                 reportObject.AccumulateChildDirectoryProperties(childResult, result);
                                 }
                             }
+                        }
 
-                        System.IO.FileInfo[] files = parentDirectory.GetFiles();
-                        if (monitorType != MonitorType.FoldersOnly)
+                    // the files of each folder reached, also at the last sublevel
+                    System.IO.FileInfo[] files = parentDirectory.GetFiles();
+                    if (monitorType != MonitorType.FoldersOnly)
+                        {
+                        foreach (FileInfo file in files)
                             {
-                            foreach (FileInfo file in files)
+                            if (stopFlag == true)
                                 {
-                                if (stopFlag == true)
-                                    {
-                                    throw new System.Threading.ThreadInterruptedException();
-                                    }
-                                reportObject.CheckCondition(file, inputMap, result);
+                                throw new System.Threading.ThreadInterruptedException();
                                 }
+                            reportObject.CheckCondition(file, inputMap, result);
                             }
                         }
                     }

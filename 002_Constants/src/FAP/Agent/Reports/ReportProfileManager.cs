@@ -405,7 +405,7 @@ namespace Agent.Reports
                     this.DeleteProfileFromMap(profileId);
                 }
             }
-            else if (profileList != null && !profileList.HasValues)
+            else if (profileList != null && !profileList.HasValues && System.IO.Directory.Exists(dirLocation))
             {
                 ArrayList shareoldProfilelist = new ArrayList(System.IO.Directory.GetFiles(dirLocation));
                 foreach (String profilePath in shareoldProfilelist)
@@ -452,7 +452,10 @@ namespace Agent.Reports
                                 dirLocation = "..\\AuditProfiles\\cluster_" + cap["capServerID"];
                                 directoriesList.Add(dirLocation);
                             }
-                            updateFileAndMap(profileList, dirLocation);
+                            if (dirLocation != null)
+                            {
+                                updateFileAndMap(profileList, dirLocation);
+                            }
                         }
 
                         if (profileMgrType == ProfileType.AuditProfile)
@@ -527,6 +530,11 @@ namespace Agent.Reports
                     Logger.ReportConfig.InfoFormat(profilePath);
                     if (!directoriesList.Contains(profilePath))
                     {
+                        // the profiles of a cluster node no longer configured go with its folder
+                        foreach (String fileName in System.IO.Directory.GetFiles(profilePath))
+                        {
+                            this.DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(fileName.LastIndexOf(@"_") + 1, fileName.LastIndexOf(@".") - fileName.LastIndexOf(@"_") - 1)));
+                        }
                         Agent.Common.FileAPI.DeleteDirectory(profilePath);
                     }
                 }
@@ -687,7 +695,6 @@ namespace Agent.Reports
                 {
                     status = FileAPI.CreateOrOverwriteFile(filePath, profileAsJsonStr);
                 }
-                status = true;
             }
             catch (Exception e)
             {
@@ -727,7 +734,6 @@ namespace Agent.Reports
                 {
                     status = FileAPI.DeleteFile(filePath);
                 }
-                status = true;
             }
             catch (Exception e)
             {

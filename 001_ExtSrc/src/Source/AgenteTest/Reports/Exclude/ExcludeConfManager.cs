@@ -152,8 +152,11 @@ namespace Agent.Reports.Exclude
             Hashtable confPollingJSONHashTable = JsonAPI.JsonToHashtable(jsonString);
             string excludeConfJSON = confPollingJSONHashTable["EXCLUDE_CONFIGURATION"].ToString();
 
-            UpdateConfToMap(excludeConfJSON);
-            conf_updated = UpdateConfToFile(excludeConfJSON);
+            // a configuration whose rules can't be made is not kept
+            if (UpdateConfToMap(excludeConfJSON) || excludeConfJSON.Trim().StartsWith("{\"error"))
+            {
+                conf_updated = UpdateConfToFile(excludeConfJSON);
+            }
 
             return conf_updated;
         }
@@ -218,13 +221,15 @@ namespace Agent.Reports.Exclude
                 {
                     lock (syncMapReadWrite)
                     {
-                        excludeRuleList.Clear();                       
+                        // the rules in force are replaced whole once all new ones are made, as events are filtered meanwhile
+                        List<ExcludeRule> newRuleList = new List<ExcludeRule>();
                         List<Hashtable> rules = JsonAPI.JsonArrayToHashtableList(jsonString);
                         foreach (Hashtable excludeRule in rules)
                         {
                             ExcludeRule rule = new ExcludeRule(excludeRule);
-                            excludeRuleList.Add(rule);
+                            newRuleList.Add(rule);
                         }
+                        excludeRuleList = newRuleList;
                     }
                     mapUpdated = true;
                 }

@@ -266,10 +266,10 @@ namespace Agent.Reports.ServerReport
                     {
                         if (ReportProfileManager.ReportList.ContainsKey("Media Files"))
                         {
-                            fileProperties.Add("ReportID", ReportProfileManager.ReportList["Media Files"]);
+                            fileProperties["ReportID"] = ReportProfileManager.ReportList["Media Files"];
                         }
                         addAndDontValidate = true;
-                        fileProperties.Add("MediaFile",true);
+                        fileProperties["MediaFile"] = true;
                         
                     }
                 }
@@ -278,7 +278,7 @@ namespace Agent.Reports.ServerReport
                     fileProperties.Add("IsHidden", true);
                     if (ReportProfileManager.ReportList.ContainsKey("Hidden Files"))
                     {
-                        fileProperties.Add("ReportID", ReportProfileManager.ReportList["Hidden Files"]);
+                        fileProperties["ReportID"] = ReportProfileManager.ReportList["Hidden Files"];
                     }
                     addAndDontValidate = true;
                 }
@@ -348,7 +348,7 @@ namespace Agent.Reports.ServerReport
         private bool CheckConditions(Hashtable fileProperties)
         {
             bool addAndDontValidate = false;
-           if((long)fileProperties["CreationTime"]<(long)createdBeforeInFileTime)
+           if(createdBefore > 0 && (long)fileProperties["CreationTime"]<(long)createdBeforeInFileTime)
            {
                if (ReportProfileManager.ReportList.ContainsKey("Older Files"))
                {
@@ -356,7 +356,7 @@ namespace Agent.Reports.ServerReport
                }
                addAndDontValidate = true;
            }
-           else if((long)fileProperties["LastAccessTime"]<(long)accessedBeforeInFileTime)
+           else if(accessedBefore > 0 && (long)fileProperties["LastAccessTime"]<(long)accessedBeforeInFileTime)
            {
                if (ReportProfileManager.ReportList.ContainsKey("Unused Files"))
                {
@@ -364,11 +364,19 @@ namespace Agent.Reports.ServerReport
                }
                addAndDontValidate = true;
            }
-           else if((long)fileProperties["LastWriteTime"]<(long)modifiedBeforeInFileTime)
+           else if(modifiedBefore > 0 && (long)fileProperties["LastWriteTime"]<(long)modifiedBeforeInFileTime)
            {
                if (ReportProfileManager.ReportList.ContainsKey("Unmodified Files"))
                {
                    fileProperties.Add("ReportID", ReportProfileManager.ReportList["Unmodified Files"]);
+               }
+               addAndDontValidate = true;
+           }
+           else if(largerThan > 0 && fileProperties.ContainsKey("FileSize") && (long)fileProperties["FileSize"]>largerThan)
+           {
+               if (ReportProfileManager.ReportList.ContainsKey("Large Files"))
+               {
+                   fileProperties.Add("ReportID", ReportProfileManager.ReportList["Large Files"]);
                }
                addAndDontValidate = true;
            }

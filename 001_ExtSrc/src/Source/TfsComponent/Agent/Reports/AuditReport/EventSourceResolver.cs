@@ -175,7 +175,7 @@ namespace Agent.Reports.AuditReport
                 UInt32.TryParse(evt.eventMap["LuidLowPart"].ToString(), out luid.LowPart);
             }
 
-            string long_string = luid.HighPart.ToString() + luid.LowPart.ToString();
+            string long_string = (((long)luid.HighPart << 32) | luid.LowPart).ToString();
             long logonid = -1;
             try
             {
@@ -250,7 +250,7 @@ namespace Agent.Reports.AuditReport
                     }
                     finally
                     {
-                        LsaFreeReturnBuffer(luidPtr);
+                        Marshal.FreeHGlobal(luidPtr);
                         LsaFreeReturnBuffer(securityLogonSessionData);
                     }
                 }
@@ -329,7 +329,7 @@ namespace Agent.Reports.AuditReport
                     try
                     {
                         IPHostEntry iphost = Dns.GetHostEntry(ls.sesi502_cname);
-                        Hashtable hostDetail = new Hashtable();
+                        Hashtable hostDetail = userSessions.ContainsKey(now - (ls.sesi502_time) * 10000000) ? userSessions[now - (ls.sesi502_time) * 10000000] : new Hashtable();
                         hostDetail[ls.sesi502_cname] = iphost.HostName;                        
                         Logger.Driver.ErrorFormat("{0} {1}  {2} {3} ", (now - ls.sesi502_time * 10000000), ls.sesi502_cname, now, ls.sesi502_time);
                         userSessions[now - (ls.sesi502_time) * 10000000] = hostDetail;
@@ -337,15 +337,16 @@ namespace Agent.Reports.AuditReport
                     catch (System.Net.Sockets.SocketException)
                     {
                         Logger.Driver.ErrorFormat("host name not found for{0} ", ls.sesi502_cname);
-                        Hashtable hostDetail = new Hashtable();
+                        Hashtable hostDetail = userSessions.ContainsKey(now - (ls.sesi502_time) * 10000000) ? userSessions[now - (ls.sesi502_time) * 10000000] : new Hashtable();
                         hostDetail[ls.sesi502_cname] = ls.sesi502_cname;
-                        userSessions[DateTime.Now.ToFileTime() - (ls.sesi502_time) * 10000000] = hostDetail;
+                        userSessions[now - (ls.sesi502_time) * 10000000] = hostDetail;
                     }                    
                 }
             }
             catch (Exception ex)
             {
                 Logger.Driver.InfoFormat("exception while getting client ip {0}", ex);
+                throw; // no placeholder client is kept for the session
             }
             finally
             {

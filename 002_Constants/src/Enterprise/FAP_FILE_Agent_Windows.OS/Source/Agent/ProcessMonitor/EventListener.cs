@@ -290,6 +290,7 @@ namespace Agent.ProcessMonitor
 			catch(Exception e)
 			{
 				Logger.Event.ErrorFormat("EXCEPTION :: EventListener.GetFileEvents :: {0}", e);
+				evtQueue.Clear(); // none of a dump file that is not read whole: it stays and is loaded at the next start
 			}
 
 			return evtQueue;

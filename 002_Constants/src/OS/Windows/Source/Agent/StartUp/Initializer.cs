@@ -174,6 +174,7 @@ namespace Agent.StartUp
 				profileFetch.TaskToExecute(10001, "Get Report Profile On StartUP", 0);
 				
 				StartInitialScheduleTasks();
+				status = true;
 			}
 			catch(Exception e)
 			{
@@ -182,7 +183,6 @@ namespace Agent.StartUp
 			
 			Logger.Default.InfoFormat("------------------------ * PrimaryInitialization Ended * ------------------------");
 			
-			status = true;
 			return status;
 		}
 
