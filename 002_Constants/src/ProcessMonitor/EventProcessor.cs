@@ -221,7 +221,8 @@ namespace Agent.ProcessMonitor
                        Console.WriteLine("File to be sent : " + fileName);
                        lock (syncEventDumpFileRW)
                        {
-                           FileAPI.DeleteFile(fileName);
+                           if (fileData != null) // a file that could not be read stays, loaded at the next start
+                               FileAPI.DeleteFile(fileName);
                        }
                    }
                    else
