@@ -502,7 +502,9 @@ namespace Agent.Reports
                         // the profiles of a cluster node no longer configured go with its folder
                         foreach (string fileName in Directory.GetFiles(directories))
                         {
-                            DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(fileName.LastIndexOf("_") + 1, fileName.LastIndexOf(".") - fileName.LastIndexOf("_") - 1)));
+                            int startIndex = fileName.LastIndexOf("_") + 1;
+                            int endIndex = fileName.LastIndexOf(".");
+                            DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(startIndex, endIndex - startIndex)));
                         }
                         FileAPI.DeleteDirectory(directories);
                     }

@@ -533,7 +533,9 @@ namespace Agent.Reports
                         // the profiles of a cluster node no longer configured go with its folder
                         foreach (String fileName in System.IO.Directory.GetFiles(profilePath))
                         {
-                            this.DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(fileName.LastIndexOf(@"_") + 1, fileName.LastIndexOf(@".") - fileName.LastIndexOf(@"_") - 1)));
+                            int startIndex = fileName.LastIndexOf(@"_") + 1;
+                            int endIndex = fileName.LastIndexOf(@".");
+                            this.DeleteProfileFromMap(Convert.ToInt64(fileName.Substring(startIndex, endIndex - startIndex)));
                         }
                         Agent.Common.FileAPI.DeleteDirectory(profilePath);
                     }

@@ -326,20 +326,21 @@ namespace Agent.Reports.AuditReport
                 {
                     IntPtr iter = new IntPtr(bufPtr.ToInt64() + SESSION_INFO_502.SIZE_OF * i);
                     SESSION_INFO_502 ls = (SESSION_INFO_502)Marshal.PtrToStructure(iter, typeof(SESSION_INFO_502));
+                    long connectTime = now - (ls.sesi502_time) * 10000000;
                     try
                     {
                         IPHostEntry iphost = Dns.GetHostEntry(ls.sesi502_cname);
-                        Hashtable hostDetail = userSessions.ContainsKey(now - (ls.sesi502_time) * 10000000) ? userSessions[now - (ls.sesi502_time) * 10000000] : new Hashtable();
+                        Hashtable hostDetail = userSessions.ContainsKey(connectTime) ? userSessions[connectTime] : new Hashtable();
                         hostDetail[ls.sesi502_cname] = iphost.HostName;                        
                         Logger.Driver.ErrorFormat("{0} {1}  {2} {3} ", (now - ls.sesi502_time * 10000000), ls.sesi502_cname, now, ls.sesi502_time);
-                        userSessions[now - (ls.sesi502_time) * 10000000] = hostDetail;
+                        userSessions[connectTime] = hostDetail;
                     }
                     catch (System.Net.Sockets.SocketException)
                     {
                         Logger.Driver.ErrorFormat("host name not found for{0} ", ls.sesi502_cname);
-                        Hashtable hostDetail = userSessions.ContainsKey(now - (ls.sesi502_time) * 10000000) ? userSessions[now - (ls.sesi502_time) * 10000000] : new Hashtable();
+                        Hashtable hostDetail = userSessions.ContainsKey(connectTime) ? userSessions[connectTime] : new Hashtable();
                         hostDetail[ls.sesi502_cname] = ls.sesi502_cname;
-                        userSessions[now - (ls.sesi502_time) * 10000000] = hostDetail;
+                        userSessions[connectTime] = hostDetail;
                     }                    
                 }
             }
