@@ -110,14 +110,13 @@ namespace Agent.Common
         public static int GetDevicePathFromNative(string driveLetter, string devicePath)
         {
 
-            string driveLetterCopy = string.Copy(driveLetter);
+            string driveLetterKey = driveLetter;
             if (driveLetter.EndsWith(@"\"))
             {
-                driveLetterCopy = string.Copy(driveLetter).Substring(0, driveLetter.LastIndexOf(@"\"));
+                driveLetterKey = driveLetter.Substring(0, driveLetter.LastIndexOf(@"\"));
             }
             
-            string devicePathCopy = string.Copy(devicePath);
-            updateDosDeviceName(driveLetterCopy,devicePathCopy);
+            updateDosDeviceName(driveLetterKey,devicePath);
             return 0;
         }
 

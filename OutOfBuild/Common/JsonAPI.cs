@@ -9,78 +9,57 @@ namespace Agent.Common
 	{
 		public static Hashtable JsonToHashtable(String jsonString)
 		{
-			Hashtable result = JsonConvert.DeserializeObject<Hashtable>(jsonString);
-			return result;
+			return JsonConvert.DeserializeObject<Hashtable>(jsonString);
 		}
 
 		public static object JsonToObject(String jsonString, Type type)
 		{
-			object result = JsonConvert.DeserializeObject(jsonString, type);
-			return result;
+			return JsonConvert.DeserializeObject(jsonString, type);
 		}
 
 		public static ArrayList JsonToArrayList(String jsonString)
 		{
-			ArrayList result = JsonConvert.DeserializeObject<ArrayList>(jsonString);
-			
-			return result;
+			return JsonConvert.DeserializeObject<ArrayList>(jsonString);
 		}
 
 		public static List<Hashtable> JsonArrayToHashtableList(String jsonArray)
 		{
-			List<Hashtable> result = JsonConvert.DeserializeObject<List<Hashtable>>(jsonArray);
-
-			return result;
+			return JsonConvert.DeserializeObject<List<Hashtable>>(jsonArray);
 		}
 
 		public static List<Object> JsonArrayToObjectList(String jsonArray)
 		{
-			List<Object> result = JsonConvert.DeserializeObject<List<Object>>(jsonArray);
-			
-			return result;
+			return JsonConvert.DeserializeObject<List<Object>>(jsonArray);
 		}
 
 		public static Queue<String> JsonArrayToStringQueue(String jsonArray)
 		{
-			Queue<String> result = JsonConvert.DeserializeObject<Queue<String>>(jsonArray);
-			
-			return result;
+			return JsonConvert.DeserializeObject<Queue<String>>(jsonArray);
 		}
 
 		public static String ObjectToJsonString(Object obj)
 		{
-			string result = JsonConvert.SerializeObject(obj, Formatting.Indented);
-			
-			return result;
+			return JsonConvert.SerializeObject(obj, Formatting.Indented);
 		}
 
 		public static String HashtableToJsonString(Hashtable obj)
 		{
-			string result = JsonConvert.SerializeObject(obj, Formatting.Indented);
-
-			return result;
+			return JsonConvert.SerializeObject(obj, Formatting.Indented);
 		}
 
 		public static List<string> JsonArrayToStringList(String jsonArray)
 		{
-			List<string> result = new List<string>();
-			result = JsonConvert.DeserializeObject<List<string>>(jsonArray);
-			return result;
+			return JsonConvert.DeserializeObject<List<string>>(jsonArray);
 		}
 
 		public static CaselessList JsonArrayToCaselessList(String jsonArray)
 		{
-			CaselessList result = new CaselessList();
-			result = JsonConvert.DeserializeObject<CaselessList>(jsonArray.ToUpper());
-			return result;
+			return JsonConvert.DeserializeObject<CaselessList>(jsonArray.ToUpper());
 		}
 
 		public static Hashtable ObjectToHashtable(Object obj)
 		{
-			Hashtable result = new Hashtable();
-			result = JsonToHashtable(ObjectToJsonString(obj));
-			
-			return result;
+			return JsonToHashtable(ObjectToJsonString(obj));
 		}
 
 

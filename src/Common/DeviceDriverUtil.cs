@@ -115,13 +115,12 @@ namespace Agent.Common
 
         public static int GetDevicePathFromNative(string driveLetter, string devicePath)
         {
-            string driveLetterKey = string.Copy(driveLetter);
+            string driveLetterKey = driveLetter;
             if (driveLetter.EndsWith("\\"))
             {
-                driveLetterKey = string.Copy(driveLetter).Substring(0,driveLetter.LastIndexOf("\\"));
+                driveLetterKey = driveLetter.Substring(0,driveLetter.LastIndexOf("\\"));
             }
-            string value = string.Copy(devicePath);
-            updateDosDeviceName(driveLetterKey, value);
+            updateDosDeviceName(driveLetterKey, devicePath);
             
             return 0;
         }

@@ -11,71 +11,57 @@ namespace Agent.Common
     {
         public static Hashtable JsonToHashtable(String jsonString)
         {
-            Hashtable o = JsonConvert.DeserializeObject<Hashtable>(jsonString);
-            return o;
+            return JsonConvert.DeserializeObject<Hashtable>(jsonString);
         }
 
         public static object JsonToObject(String jsonString, Type type)
         {
-            object o = JsonConvert.DeserializeObject(jsonString, type);
-            return o;
+            return JsonConvert.DeserializeObject(jsonString, type);
         }
 
         public static ArrayList JsonToArrayList(String jsonString)
         {
-            ArrayList o = JsonConvert.DeserializeObject<ArrayList>(jsonString);
-            return o;
+            return JsonConvert.DeserializeObject<ArrayList>(jsonString);
         }
 
         public static List<Hashtable> JsonArrayToHashtableList(String jsonArray)
         {
-            List<Hashtable> o = JsonConvert.DeserializeObject<List<Hashtable>>(jsonArray);
-            return o;
+            return JsonConvert.DeserializeObject<List<Hashtable>>(jsonArray);
         }
 
         public static List<Object> JsonArrayToObjectList(String jsonArray)
         {
-            List<Object> o = JsonConvert.DeserializeObject<List<Object>>(jsonArray);
-            return o;
+            return JsonConvert.DeserializeObject<List<Object>>(jsonArray);
         }
 
         public static Queue<String> JsonArrayToStringQueue(String jsonArray)
         {
-            Queue<String> o = JsonConvert.DeserializeObject<Queue<String>>(jsonArray);
-            return o;
+            return JsonConvert.DeserializeObject<Queue<String>>(jsonArray);
         }
 
         public static String ObjectToJsonString(Object obj)
         {
-            String o = JsonConvert.SerializeObject(obj, Formatting.Indented);
-            return o;
+            return JsonConvert.SerializeObject(obj, Formatting.Indented);
         }
 
         public static String HashtableToJsonString(Hashtable obj)
         {
-            String o = JsonConvert.SerializeObject(obj, Formatting.Indented);
-            return o;
+            return JsonConvert.SerializeObject(obj, Formatting.Indented);
         }
 
         public static List<String> JsonArrayToStringList(String jsonArray)
         {
-            List<String> o = new List<String>();
-            o = JsonConvert.DeserializeObject<List<String>>(jsonArray);
-            return o;
+            return JsonConvert.DeserializeObject<List<String>>(jsonArray);
         }
 
         public static CaselessList JsonArrayToCaselessList(String jsonArray)
         {
-            CaselessList o = new CaselessList();
-            o = JsonConvert.DeserializeObject<CaselessList>(jsonArray.ToUpper());
-            return o;
+            return JsonConvert.DeserializeObject<CaselessList>(jsonArray.ToUpper());
         }
 
         public static Hashtable ObjectToHashtable(Object obj)
         {
-            Hashtable o = new Hashtable();
-            o = JsonToHashtable(ObjectToJsonString(obj));
-            return o;
+            return JsonToHashtable(ObjectToJsonString(obj));
         }
 
         public static string ListToCSV(ICollection objectList)

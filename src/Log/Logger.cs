@@ -52,9 +52,7 @@ namespace Agent.Log
 
                 foreach (log4net.Core.ILogger l in loggers)
                 {
-                    log4net.Repository.Hierarchy.Logger tmp = (log4net.Repository.Hierarchy.Logger)l;
-
-                    tmp.Level = Level.Debug;
+                    ((log4net.Repository.Hierarchy.Logger)l).Level = Level.Debug;
                 }
             }
             else
@@ -63,9 +61,7 @@ namespace Agent.Log
 
                 foreach (log4net.Core.ILogger l in loggers)
                 {
-                    log4net.Repository.Hierarchy.Logger tmp = (log4net.Repository.Hierarchy.Logger)l;
-
-                    tmp.Level = Level.Info;
+                    ((log4net.Repository.Hierarchy.Logger)l).Level = Level.Info;
                 }
             }
         }
