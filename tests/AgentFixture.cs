@@ -143,7 +143,7 @@ namespace FileAuditPlusAgent.Tests
 
             log4net.Config.XmlConfigurator.Configure(new FileInfo(Path.Combine(RunDir, "conf", "logger.config")));
             Initializer.SetEnvironment();
-            ClusterEventSubcsribe.StartClusterEventListener();
+            ClusterEventSubscribe.StartClusterEventListener();
             DeviceDriverUtil.InitializeDeviceInfo();
             Initializer.PrimaryInitialization();
         }

@@ -58,7 +58,7 @@ namespace FileAuditPlusAgent.Tests
             finally
             {
                 FsMonitorService.StartService();
-                FsMonitor.StartNativeEventListner();
+                FsMonitor.StartNativeEventListener();
             }
         }
 
@@ -256,7 +256,7 @@ namespace FileAuditPlusAgent.Tests
                 System.Threading.Thread.Sleep(1000); // the driver client stand-in sees the stopped driver and returns
 
                 FsMonitorService.StartService();
-                FsMonitor.StartNativeEventListner();
+                FsMonitor.StartNativeEventListener();
             }
         }
 

@@ -167,7 +167,7 @@ namespace Agent.Services
          return errorCode;
       }
 
-      public static bool SetupFsMonitorSevice()
+      public static bool SetupFsMonitorService()
       {
          bool status = false;
          try
@@ -229,7 +229,7 @@ namespace Agent.Services
          }
          catch (Exception ex)
          {
-            Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorSevice : {0}", ex);
+            Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorService : {0}", ex);
          }
 
          if (status == true)

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Agent.Constants;
 using Agent.Log;
 using Agent.Services;
 
@@ -79,7 +80,7 @@ namespace Agent.StartUp
 		{
 			Logger.Default.InfoFormat("FapConsoleListener PROCESSING msg :: {0}", msg);
 
-			if(msg != null && msg.Equals("FAP::STOP"))
+			if(msg != null && msg.Equals(FapAgentConsoleMsg.STOP_AGENT))
 			{
 				Logger.Default.InfoFormat("FapConsoleListener PROCESSING agent stop msg");
 				FsMonitorService.StopService();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using Agent.Conf;
+using Agent.Constants;
 using Agent.Log;
 using Agent.Schedule;
 using Agent.Common;
@@ -145,7 +146,7 @@ namespace Agent.StartUp
                     // ONLY IF AgentInfo is INITIALIZED ALREADY
                     if (FapDataStore.IsAgentInfoInitialized())
                     {
-                        ScheduleManager.Instance.CreateAndEnableScheduleTask(100/*intTaskID*/,
+                        ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY,
                                                                              "FapServerAgentInfoQueryTask"/*taskName*/,
                                                                              1/*intervalInSec*/,
                                                                              new FsAgentInfoQueryTaskCb()/*iCallBack*/);
@@ -202,7 +203,7 @@ namespace Agent.StartUp
             {
                 if (!DriverStatus)
                 {
-                    DriverStatus = FsMonitorService.SetupFsMonitorSevice();
+                    DriverStatus = FsMonitorService.SetupFsMonitorService();
 
                     if (!DriverStatus)
                     {
@@ -210,7 +211,7 @@ namespace Agent.StartUp
                     }
                     else
                     {
-                        FsMonitor.StartNativeEventListner();
+                        FsMonitor.StartNativeEventListener();
 
                         // get Volume Handle List here
                         FsMonitor.ListVolumeInfo();
@@ -224,13 +225,13 @@ namespace Agent.StartUp
             Logger.Default.Info("Starting All Schedules to communicate with FAP Server");
 
             // request report profile
-            ScheduleManager.Instance.CreateAndEnableScheduleTask(102/*intTaskID*/,
+            ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.REPORT_PROFILE_QUERY,
                                                              "ReportProfileFetchTask"/*taskName*/,
                                                              15/*intervalInSec*/,
                                                              new ReportProfileFetchTaskCb()/*iCallBack*/);
 
             // request run scheduled reports
-            ScheduleManager.Instance.CreateAndEnableScheduleTask(104/*intTaskID*/,
+            ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.FAP_SERVER_RUN_REPORTS,
                                                          "RunScheduledReportsTask"/*taskName*/,
                                                          10/*intervalInSec*/,
                                                          new RunScheduledReportsCb()/*iCallBack*/);

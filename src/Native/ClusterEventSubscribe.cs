@@ -9,9 +9,9 @@ using Newtonsoft.Json.Linq;
 
 namespace Agent.Native
 {
-    public sealed class ClusterEventSubcsribe
+    public sealed class ClusterEventSubscribe
     {
-        private static volatile ClusterEventSubcsribe instance;
+        private static volatile ClusterEventSubscribe instance;
         private static object syncRoot = new Object();
 
         private const string FAP_AGENT_SUBSCRIBE_DLL = "ClusterEvtSubscribe.dll";

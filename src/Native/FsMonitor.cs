@@ -83,7 +83,7 @@ namespace Agent.Native
             return eventCallBack;
         }
 
-        public static void StartNativeEventListner()
+        public static void StartNativeEventListener()
         {
             Thread thread = new Thread(new ThreadStart(NativeListener));
             thread.Name = "Native Event Listener Thread";

@@ -171,7 +171,7 @@ namespace Agent.Services
             return errorCode;
         }
 
-        public static bool SetupFsMonitorSevice()
+        public static bool SetupFsMonitorService()
         {
             var ret = false;
             try
@@ -233,7 +233,7 @@ namespace Agent.Services
             }
             catch (Exception e)
             {
-                Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorSevice : {0}", e);
+                Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorService : {0}", e);
             }
 
             if (ret)

@@ -63,7 +63,7 @@ namespace Agent.StartUp
                 //  async listener for cluster events
                 try
                 {
-                    ClusterEventSubcsribe.StartClusterEventListener();
+                    ClusterEventSubscribe.StartClusterEventListener();
                 }
                 catch (Exception ex)
                 {
@@ -75,7 +75,7 @@ namespace Agent.StartUp
 
                 //  intializing device driver utils            
                 Agent.Common.DeviceDriverUtil.InitializeDeviceInfo();
-                Console.CancelKeyPress += new ConsoleCancelEventHandler(myHandler);               
+                Console.CancelKeyPress += new ConsoleCancelEventHandler(CancelKeyPressHandler);               
                 FapConsoleListener.In.Listen();
                 NotifyIconApp.Instance.Show();
             }
@@ -98,7 +98,7 @@ namespace Agent.StartUp
             }
         }
 
-        protected static void myHandler(object sender, ConsoleCancelEventArgs args)
+        protected static void CancelKeyPressHandler(object sender, ConsoleCancelEventArgs args)
         {
             Console.WriteLine("\nInterrupt Occurred. Terminating Process.");
             RemoteMethods objRemote = new RemoteMethods();

@@ -1,5 +1,6 @@
 using System;
 using Agent.Common;
+using Agent.Constants;
 using Agent.Log;
 using Agent.Services;
 using System.Runtime.Remoting.Channels;
@@ -86,7 +87,7 @@ namespace Agent.StartUp
         {
             Logger.Default.InfoFormat("FapConsoleListener PROCESSING msg :: {0}", msg);
             
-            if ("FAP::STOP".Equals(msg))
+            if (FapAgentConsoleMsg.STOP_AGENT.Equals(msg))
             {
                 Logger.Default.InfoFormat("FapConsoleListener PROCESSING agent stop msg");
 

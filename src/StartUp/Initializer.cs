@@ -1,5 +1,6 @@
 using System;
 using Agent.Common;
+using Agent.Constants;
 using Agent.Log;
 using Agent.Reports;
 using Agent.Schedule;
@@ -146,7 +147,7 @@ namespace Agent.StartUp
 						//--------------------------------------------------------------
 						// Just enabling the Schedule for FapServerAgentQueryTask 
 						//--------------------------------------------------------------
-						ScheduleManager.Instance.CreateAndEnableScheduleTask(100, "FapServerAgentInfoQueryTask", 1, new FsAgentInfoQueryTaskCb());
+						ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.FAP_SERVER_AGENT_INFO_QUERY, "FapServerAgentInfoQueryTask", 1, new FsAgentInfoQueryTaskCb());
 					}
 				}
 				
@@ -192,14 +193,14 @@ namespace Agent.StartUp
 			{
 				if(!DriverStatus)
 				{
-					DriverStatus = FsMonitorService.SetupFsMonitorSevice();
+					DriverStatus = FsMonitorService.SetupFsMonitorService();
 					if(!DriverStatus)
 					{
 						Logger.Default.ErrorFormat("SetupFsMonitorService Failed.");
 					}
 					else
 					{
-						Native.FsMonitor.StartNativeEventListner();
+						Native.FsMonitor.StartNativeEventListener();
 						Native.FsMonitor.ListVolumeInfo();
 					}
 				}
@@ -210,9 +211,9 @@ namespace Agent.StartUp
 		{
 			Logger.Default.Info("Starting All Schedules to communicate with FAP Server");
 			
-			ScheduleManager.Instance.CreateAndEnableScheduleTask(102, "ReportProfileFetchTask", 15, new ReportProfileFetchTaskCb());
+			ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.REPORT_PROFILE_QUERY, "ReportProfileFetchTask", 15, new ReportProfileFetchTaskCb());
 			
-			ScheduleManager.Instance.CreateAndEnableScheduleTask(104, "RunScheduledReportsTask", 10, new RunScheduledReportsCb());
+			ScheduleManager.Instance.CreateAndEnableScheduleTask(SchedulerTaskId.FAP_SERVER_RUN_REPORTS, "RunScheduledReportsTask", 10, new RunScheduledReportsCb());
 		}
 	}
 }

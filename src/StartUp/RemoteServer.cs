@@ -42,7 +42,7 @@ namespace Agent.StartUp
             try
             {
                 FsMonitor.shutdownClientThreads();
-                ClusterEventSubcsribe.StopClusterEventListener();
+                ClusterEventSubscribe.StopClusterEventListener();
             }
             catch (Exception e)
             {

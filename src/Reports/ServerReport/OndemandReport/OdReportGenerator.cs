@@ -91,7 +91,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
 
         public override bool GenerateReport()
         {
-            bool sucesss = true;
+            bool success = true;
             try
             {
                 if (FoldersList.Count > 0)
@@ -107,10 +107,10 @@ namespace Agent.Reports.ServerReport.OndemandReport
             {
 
                 Logger.ServerReports.InfoFormat("thread interrupted " + Thread.CurrentThread.Name);
-                sucesss = false;
+                success = false;
 
             }
-            return sucesss;
+            return success;
         }
 
         public void LoopThruFiles(String folderPath)
