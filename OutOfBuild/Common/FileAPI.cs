@@ -25,7 +25,7 @@ namespace Agent.Common
 
 		public static bool CreateFile(String fileName)
 		{
-			bool flag = true;
+			bool success = true;
 			if(!File.Exists(fileName))
 			{				
 				try
@@ -38,7 +38,7 @@ namespace Agent.Common
 				catch(Exception e)
 				{
 					Logger.Default.ErrorFormat("Error while creating file '{0}' : {1}", fileName, e);
-					flag = false;
+					success = false;
 				}
 			}
 			else
@@ -46,12 +46,12 @@ namespace Agent.Common
 				Logger.Default.WarnFormat("Trying to create existing file '{0}' !!", fileName);
 			}
 
-			return flag;
+			return success;
 		}
 
 		private static bool WriteFile(String fileName, String content, bool appendFlag)
 		{
-			bool flag = true;
+			bool success = true;
 			
 			try
 			{
@@ -64,10 +64,10 @@ namespace Agent.Common
 			catch(Exception e)
 			{
 				Logger.Default.ErrorFormat("Error while writing file '{0}' : {1}", fileName, e);
-				flag = false;
+				success = false;
 			}
 
-			return flag;
+			return success;
 		}
 
 		public static bool AppendFile(String fileName, String content)
@@ -88,7 +88,7 @@ namespace Agent.Common
 
 		public static bool DeleteFile(String fileName)
 		{
-			bool flag = true;
+			bool success = true;
 			
 			try
 			{
@@ -98,10 +98,10 @@ namespace Agent.Common
 			catch(Exception e)
 			{
 				Logger.Default.ErrorFormat("Error while deleting file '{0}' : {1}", fileName, e);
-				flag = false;
+				success = false;
 			}
 			
-			return flag;
+			return success;
 		}
 
 		public static bool  DeleteDirectory(String dirName)

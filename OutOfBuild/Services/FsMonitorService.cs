@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using System.Diagnostics;
 using Agent.Log;
 using Agent.Common;
+using Agent.Constants;
 using Agent.Native;
 using Agent.StartUp;
 
@@ -177,10 +178,10 @@ namespace Agent.Services
             {
                Logger.Driver.InfoFormat("'{0}' driver service is already INSTALLED...", ServiceName);
                //unintall and install driver service if driver version is low
-               string curServiceIM_PATH = (string)RegistryAPI.Read(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\FAPMonitor", "Version");
+               string curDriverVer = (string)RegistryAPI.Read(RegText.PATH_FSMONITOR, RegText.KEY_FSMONITOR_VERSION);
                string driverPath = Initializer.Dir_Driver + @"\FAPMonitor.sys";
                string driverVer = FileVersionInfo.GetVersionInfo(driverPath).FileVersion.Replace(" built by: WinDDK", "");
-               if (curServiceIM_PATH == null || curServiceIM_PATH.Equals(""))
+               if (curDriverVer == null || curDriverVer.Equals(""))
                {
                   Logger.Driver.InfoFormat("Unable to determine the current driver version, so replacing it with the setup version");
                   FsMonitorService.UninstallService();
@@ -188,7 +189,7 @@ namespace Agent.Services
                }
                else
                {
-                  Version curDriverVersion = new Version(curServiceIM_PATH);
+                  Version curDriverVersion = new Version(curDriverVer);
                   Version serviceDriverVersion = new Version(driverVer);
                   if (curDriverVersion.CompareTo(serviceDriverVersion) < 0)
                   {
@@ -212,7 +213,7 @@ namespace Agent.Services
             {
                //Driver service is not installed, install and start driver.
                Logger.Driver.InfoFormat("'{0}' driver service is NOT INSTALLED...", ServiceName);
-               if (FsMonitorService.GetErrorCode() == 1060)
+               if (FsMonitorService.GetErrorCode() == NativeConstant.ERROR_SERVICE_DOES_NOT_EXIST)
                {
                   //Error Code 1060 -> Specified service does not exist as an installed service
                   //No need to uninstall the driver service. Just install and start the driver service

@@ -34,22 +34,22 @@ namespace Agent.Native
         
         public static FsMonitor.DOSDevicePathCallBack GetDOSDevicePathCallBack = new FsMonitor.DOSDevicePathCallBack(Agent.Common.DeviceDriverUtil.GetDevicePathFromNative);
 
-        [DllImport("FSMonitorClient.dll", EntryPoint = "startClient")]
+        [DllImport(FSMonitorClientDll, EntryPoint = "startClient")]
         private static extern int startClient([MarshalAs(UnmanagedType.FunctionPtr)] FsMonitor.GetEventCallBack GetEventCallback);
 
-        [DllImport("FSMonitorClient.dll", EntryPoint = "attachVolume")]
+        [DllImport(FSMonitorClientDll, EntryPoint = "attachVolume")]
         private static extern uint attachVolume([MarshalAs(UnmanagedType.LPWStr)] string volumeName, [MarshalAs(UnmanagedType.FunctionPtr)] FsMonitor.DOSDevicePathCallBack DevicePathCallback);
 
-        [DllImport("FSMonitorClient.dll", EntryPoint = "detachVolume")]
+        [DllImport(FSMonitorClientDll, EntryPoint = "detachVolume")]
         private static extern uint detachVolume([MarshalAs(UnmanagedType.LPWStr)] string volumeName);
 
-        [DllImport("FSMonitorClient.dll", EntryPoint = "ListDevices")]
+        [DllImport(FSMonitorClientDll, EntryPoint = "ListDevices")]
         public static extern void ListDevices([MarshalAs(UnmanagedType.FunctionPtr)] FsMonitor.DOSDevicePathCallBack DevicePathCallback, [MarshalAs(UnmanagedType.LPWStr)] string volumeName);
 
-        [DllImport("FSMonitorClient.dll", EntryPoint = "shutdownClientThreads")]
+        [DllImport(FSMonitorClientDll, EntryPoint = "shutdownClientThreads")]
         public static extern void shutdownClientThreads();
 
-        [DllImport("Setupapi.dll", EntryPoint = "InstallHinfSectionW", CallingConvention = CallingConvention.StdCall)]
+        [DllImport(SetupApiDll, EntryPoint = "InstallHinfSectionW", CallingConvention = CallingConvention.StdCall)]
         public static extern void InstallHinfSectionW(
           [In] IntPtr hwnd,
           [In] IntPtr ModuleHandle,
@@ -58,20 +58,20 @@ namespace Agent.Native
 
         public static EventCallBack GetCallbackMethod(uint threadID)
         {
-            EventCallBack eventCallBack = (EventCallBack)null;
+            EventCallBack eventCallBack = null;
             Console.WriteLine("Inside GetCallbackMethod()");
             
-            if (EventListeners.ContainsKey((ulong)threadID))
+            if (EventListeners.ContainsKey(threadID))
             {
                 // the delegate made for this thread at first, which CallbackList keeps from the collector
-                eventCallBack = CallbackList.Find(callback => callback.Target == EventListeners[(ulong)threadID]);
+                eventCallBack = CallbackList.Find(callback => callback.Target == EventListeners[threadID]);
             }
             else
             {
                 EventListener eventListener = new EventListener(threadID);
                 eventCallBack = new FsMonitor.EventCallBack(eventListener.EventCallbackFromNative);
                 CallbackList.Add(eventCallBack);
-                EventListeners.Add((ulong)threadID, eventListener);
+                EventListeners.Add(threadID, eventListener);
                 Console.WriteLine("Creating New EventListener() for Thread [{0}], Total Count = {1}", threadID, EventListeners.Count);
             }
 
@@ -94,8 +94,8 @@ namespace Agent.Native
         {
             try
             {
-                int num = startClient(FsMonitor.GetEventCallback);
-                Logger.Driver.Info((object)("FsMonitor NativeListener Thread exited:" + num));
+                int exitCode = startClient(FsMonitor.GetEventCallback);
+                Logger.Driver.Info("FsMonitor NativeListener Thread exited:" + exitCode);
             }
             catch (Exception ex)
             {
@@ -109,13 +109,13 @@ namespace Agent.Native
             {
                 foreach (string volumeName in volumeList)
                 {
-                    Logger.Driver.Info((object)("Attaching to " + volumeName));
+                    Logger.Driver.Info("Attaching to " + volumeName);
                     attachVolume(volumeName, FsMonitor.GetDOSDevicePathCallBack);
                 }
             }
             catch (Exception ex)
             {
-                Console.WriteLine((object)ex);
+                Console.WriteLine(ex);
             }
         }
 
@@ -125,13 +125,13 @@ namespace Agent.Native
             {
                 foreach (string volumeName in volumeList)
                 {
-                    Logger.Driver.Info((object)("Detaching from " + volumeName));
+                    Logger.Driver.Info("Detaching from " + volumeName);
                     detachVolume(volumeName);
                 }
             }
             catch (Exception ex)
             {
-                Console.WriteLine((object)ex);
+                Console.WriteLine(ex);
             }
         }
 
@@ -141,34 +141,34 @@ namespace Agent.Native
 
         public static bool InstallDriverService()
         {
-            bool flag = true;
+            bool success = true;
             try
             {
-                Logger.Driver.Info((object)"Installing Driver...");
-                InstallHinfSectionW(IntPtr.Zero, IntPtr.Zero, "DefaultInstall 128 " + Path.GetFullPath(Agent.StartUp.Initializer.Dir_Driver) + "\\fsmonitor.inf", 0);
+                Logger.Driver.Info("Installing Driver...");
+                InstallHinfSectionW(IntPtr.Zero, IntPtr.Zero, "DefaultInstall 128 " + Path.GetFullPath(Agent.StartUp.Initializer.Dir_Driver) + "\\" + FSMonitorINF, 0);
             }
             catch (Exception ex)
             {
-                flag = false;
-                Logger.Driver.ErrorFormat("EXCEPTION :: FsMonitor.InstallDriverService :: {0}", (object)ex);
+                success = false;
+                Logger.Driver.ErrorFormat("EXCEPTION :: FsMonitor.InstallDriverService :: {0}", ex);
             }
-            return flag;
+            return success;
         }
 
         public static bool UninstallDriverService()
         {
-            bool flag = true;
+            bool success = true;
             try
             {
-                Logger.Driver.Info((object)"Uninstalling Driver...");
-                InstallHinfSectionW(IntPtr.Zero, IntPtr.Zero, "DefaultUninstall 128 " + Path.GetFullPath(Agent.StartUp.Initializer.Dir_Driver) + "\\fsmonitor.inf", 0);
+                Logger.Driver.Info("Uninstalling Driver...");
+                InstallHinfSectionW(IntPtr.Zero, IntPtr.Zero, "DefaultUninstall 128 " + Path.GetFullPath(Agent.StartUp.Initializer.Dir_Driver) + "\\" + FSMonitorINF, 0);
             }
             catch (Exception ex)
             {
-                flag = false;
-                Logger.Driver.ErrorFormat("EXCEPTION :: FsMonitor.UninstallDriverService :: {0}", (object)ex);
+                success = false;
+                Logger.Driver.ErrorFormat("EXCEPTION :: FsMonitor.UninstallDriverService :: {0}", ex);
             }
-            return flag;
+            return success;
         }
     }
 }

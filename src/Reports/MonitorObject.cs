@@ -160,7 +160,7 @@ namespace Agent.Reports
 
         public virtual bool UpdateFileName(Event evt)
         {
-            bool anomoly = false;
+            bool anomaly = false;
 
             try
             {
@@ -198,16 +198,16 @@ namespace Agent.Reports
             {
                 Logger.FolderConfig.ErrorFormat("EXCEPTION :: Folder.UpdateFileName :: {0}", ex);
             }
-            return anomoly;
+            return anomaly;
         }
 
         public bool UpdateShareID(Event evt)
         {
-            bool anomoly = false;
+            bool anomaly = false;
             //If tracked file falls within this folder make event point to this folder
             evt.eventMap["FolderID"] = id;
 
-            return anomoly;
+            return anomaly;
         }
 
         public string GetVolumePath()

@@ -8,6 +8,7 @@ using Agent.Native;
 using Agent.StartUp;
 using Agent.Log;
 using Agent.Common;
+using Agent.Constants;
 
 namespace Agent.Services
 {
@@ -181,7 +182,7 @@ namespace Agent.Services
                 {
                     Logger.Driver.InfoFormat("'{0}' driver service is already INSTALLED...", ServiceName);
 
-                    string driverVer = (String)RegistryAPI.Read(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\FAPMonitor", "Version");
+                    string driverVer = (String)RegistryAPI.Read(RegText.PATH_FSMONITOR, RegText.KEY_FSMONITOR_VERSION);
                     string driverPath = Initializer.Dir_Driver + "\\FAPMonitor.sys";
                     string setupVer = System.Diagnostics.FileVersionInfo.GetVersionInfo(driverPath).FileVersion.Replace(" built by: WinDDK", "");
 
@@ -220,7 +221,7 @@ namespace Agent.Services
                 else
                 {
                     Logger.Driver.InfoFormat("'{0}' driver service is NOT INSTALLED...", ServiceName);
-                    if (GetErrorCode() == 1060)
+                    if (GetErrorCode() == NativeConstant.ERROR_SERVICE_DOES_NOT_EXIST)
                     {
                         ret = FsMonitorService.InstallAndStartService();
                     }

@@ -217,8 +217,7 @@ namespace Agent.Reports.ServerReport
         {
             Console.WriteLine("ReportGenerator");
            
-            bool Ok = true;
-            return Ok;
+            return true;
         }
         public void AddReportData(Hashtable reportData, long serverID)
         {

@@ -229,8 +229,8 @@ namespace Agent.Reports.ServerReport
             PreRun(Agent.Common.FapDataStore.getServerId());
 
 
-            bool flag = GenerateReport();
-            if (flag == false)
+            bool success = GenerateReport();
+            if (success == false)
             {
                 this.Status = ReportStatus.ERROR;
                 }
@@ -244,8 +244,7 @@ namespace Agent.Reports.ServerReport
         {
             Console.WriteLine("ReportGenerator");
 
-            bool flag = true;
-            return flag;
+            return true;
             }
 
         static object syncEventDataStoreRW = new object();

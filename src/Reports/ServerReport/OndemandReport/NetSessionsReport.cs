@@ -107,12 +107,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
             IntPtr resHandle = new IntPtr(0);
             uint entriesRead, totalEntries;
             IntPtr payLoad = IntPtr.Zero;
-            string x = null;
-            if (serverName != null)
-            {
-                x = serverName;
-            }
-            NET_API_STATUS stat = NetSessionEnum(x, null, null, 502, out payLoad, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, ref resHandle);
+            NET_API_STATUS stat = NetSessionEnum(serverName, null, null, 502, out payLoad, MAX_PREFERRED_LENGTH, out entriesRead, out totalEntries, ref resHandle);
 
             if (stat == NET_API_STATUS.NERR_Success)
             {

@@ -47,12 +47,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
             int entriesRead = 0;
             int totalRead = 0;
             IntPtr payLoad = IntPtr.Zero;
-            string x = null;
-            if (serverName != null)
-            {
-                x = serverName;
-            }
-            int pStatus = NetFileEnum(x, null, null, 3, ref payLoad, -1, out entriesRead, out totalRead, IntPtr.Zero);
+            int pStatus = NetFileEnum(serverName, null, null, 3, ref payLoad, -1, out entriesRead, out totalRead, IntPtr.Zero);
 
 
             if (pStatus == 0)
