@@ -68,7 +68,7 @@ namespace Agent.StartUp
                 osDependentPATH = initDir + Dir_WXP;
                 
                 // Set Recycle Bin Name
-                AuditReport.AuditAction.setRecycleBinFolderName("\\RECYCLER\\");//No i18n
+                AuditReport.AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2003);//No i18n
             }
             else if (versionMajor == 6 && versionMinor == 0) // VISTA        
             {
@@ -81,7 +81,7 @@ namespace Agent.StartUp
                 osDependentPATH = initDir + Dir_WIN_7;
 
                 // Set Recycle Bin Name
-                AuditReport.AuditAction.setRecycleBinFolderName("\\$RECYCLE.BIN\\");//No i18n
+                AuditReport.AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2008R2);//No i18n
             }
             else if (versionMajor == 6 && versionMinor == 2) // WIN 8
             {

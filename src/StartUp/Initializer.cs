@@ -69,7 +69,7 @@ namespace Agent.StartUp
 			{
 				Logger.Default.Info("Identified OS :: WXP");
 				driverPath = assemblyPath + Dir_WXP;
-				AuditAction.setRecycleBinFolderName(@"\RECYCLER\");
+				AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2003);
 			}
 			else if(majorVer == 6 && minorVer == 0)
 			{
@@ -80,7 +80,7 @@ namespace Agent.StartUp
 			{
 				Logger.Default.Info("Identified OS :: WIN 7");
 				driverPath = assemblyPath + Dir_WIN_7;
-				AuditAction.setRecycleBinFolderName(@"\$RECYCLE.BIN\");
+				AuditAction.setRecycleBinFolderName(RecycleBin.FolderName2008R2);
 			}
 			else if(majorVer == 6 && minorVer == 2)
 			{

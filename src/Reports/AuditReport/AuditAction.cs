@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Agent.Constants;
 
 namespace Agent.Reports.AuditReport
 {
@@ -17,7 +18,7 @@ namespace Agent.Reports.AuditReport
 
         static AuditAction() 
         {
-            AuditAction.RecycleBinFolderName = "\\$RECYCLE.BIN\\";
+            AuditAction.RecycleBinFolderName = RecycleBin.FolderName2008R2;
             ChkModifyList = new List<String>() { ".docx", ".doc", ".xlsx", ".xls", ".pptx", ".ppt", ".one" };
         }
 
@@ -38,69 +39,69 @@ namespace Agent.Reports.AuditReport
             long accessType = (long)evt.eventMap["AccessType"];
             switch (accessType)
             {
-                case 2L:
-                    evt.eventMap["ActionID"] = 2L;
+                case AccessType.Write:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_MODIFIED;
                     result = true;
                     break;
-                case 1L:
-                    evt.eventMap["ActionID"] = 1L;
+                case AccessType.Create:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_CREATED;
                     result = true;
                     break;
-                case 4L:
-                    evt.eventMap["ActionID"] = 3L;
+                case AccessType.Delete:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_DELETED;
                     result = true;
                     break;
-                case 512L:
-                    if (3 == ((long)evt.eventMap["ElevationType"]))
+                case AccessType.ReadDeny:
+                    if ((long)ElevationTypeEnum.TokenElevationTypeLimited == ((long)evt.eventMap["ElevationType"]))
                     {
                         result = false;
                     }
                     else
                     {
-                        evt.eventMap["ActionID"] = 11L;
+                        evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_READ_FAILED;
                         result = true;
                     }
                     break;
-                case 1024L:
-                    if (3 == ((long)evt.eventMap["ElevationType"]))
+                case AccessType.WriteDeny:
+                    if ((long)ElevationTypeEnum.TokenElevationTypeLimited == ((long)evt.eventMap["ElevationType"]))
                     {
                         result = false;
                     }
                     else
                     {
-                        evt.eventMap["ActionID"] = 12L;
+                        evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_WRITE_FAILED;
                         result = true;
                     }
                     break;
-                case 2048L:
-                    if(3 == ((long)evt.eventMap["ElevationType"]))
+                case AccessType.DeleteDeny:
+                    if ((long)ElevationTypeEnum.TokenElevationTypeLimited == ((long)evt.eventMap["ElevationType"]))
                     {
                         result = false;
                     }
                     else
                     {
-                        evt.eventMap["ActionID"] = 13L;
+                        evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_DELETE_FAILED;
                         result = true;
                     }
                     break;
-                case 64L:
-                    evt.eventMap["ActionID"] = 7L;
+                case AccessType.PermissionChange:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_PERMISSION_CHANGE;
                     result = true;
                     break;
-                case 128L:
-                    evt.eventMap["ActionID"] = 8L;
+                case AccessType.OwnerChange:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_OWNER_CHANGE;
                     result = true;
                     break;
-                case 256L:
-                    evt.eventMap["ActionID"] = 9L;
+                case AccessType.SaclChange:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_SACL_CHANGE;
                     result = true;
                     break;
-                case 16L:
-                    evt.eventMap["ActionID"] = 10L;
+                case AccessType.Read:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_READ;
                     result = true;
                     break;
-                case 32L:
-                    evt.eventMap["ActionID"] = 6L;
+                case AccessType.Overwrite:
+                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_OVERWRITTEN;
                     result = true;
                     break;
             }
@@ -118,7 +119,7 @@ namespace Agent.Reports.AuditReport
                 evt.eventMap["NewFileName"] = newfilename;
             }
 
-            if (accessType == 8L)
+            if (accessType == AccessType.MoveOrRename)
             {
                 string sourcefileName = (string)evt.eventMap["NewFileName"];
                 string destinationfileName = (string)evt.eventMap["OldFileName"];
@@ -131,7 +132,7 @@ namespace Agent.Reports.AuditReport
 
                     if (srcFolderName.Equals(dstFolderName, StringComparison.OrdinalIgnoreCase) && !(srcFileName.Equals(dstFileName, StringComparison.OrdinalIgnoreCase)))
                     {
-                        evt.eventMap["ActionID"] = 5L;
+                        evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_RENAMED;
                         result = true;
 
                         if (sourcefileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
@@ -141,7 +142,7 @@ namespace Agent.Reports.AuditReport
                                 if (destinationfileName.EndsWith(file, StringComparison.OrdinalIgnoreCase))
                                 {
                                     result = true;
-                                    evt.eventMap["ActionID"] = 2L;
+                                    evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_MODIFIED;
                                     evt.eventMap["NewFileName"] = evt.eventMap["OldFileName"];
                                     evt.eventMap["NewSharePath"] = evt.eventMap["OldSharePath"];
                                     break;
@@ -151,22 +152,22 @@ namespace Agent.Reports.AuditReport
 
                         if (!(evt.FileTypeExtension()).Equals(evt.newFileTypeExtension()))
                         {
-                            evt.eventMap["ActionID"] = 15L;
+                            evt.eventMap["ActionID"] = ActionConstant.FILETYPE_EXTENSION_CHANGE;
                         }
 
                     }
                     else
                     {
-                        evt.eventMap["ActionID"] = 4L;
+                        evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_MOVED;
                         if (sourcefileName.ToLower().Contains(RecycleBinFolderName.ToLower()))
                         {
-                            evt.eventMap["ActionID"] = 3L;
+                            evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_DELETED;
                             evt.eventMap["NewFileName"] = evt.eventMap["OldFileName"];
                             evt.eventMap["NewSharePath"] = evt.eventMap["OldSharePath"];
                         }
                         else if (destinationfileName.ToLower().Contains(RecycleBinFolderName.ToLower()))
                         {
-                            evt.eventMap["ActionID"] = 14L;
+                            evt.eventMap["ActionID"] = ActionConstant.FILE_FOLDER_RESTORED;
                             evt.eventMap["OldFileName"] = evt.eventMap["NewFileName"];
                             evt.eventMap["OldSharePath"] = evt.eventMap["NewSharePath"];
                         }
