@@ -70,9 +70,9 @@ namespace Agent.ProcessMonitor
             // the processing threads start all the same: the profiles come again with the next update
             for (int n = 0; n < maxThreadCount; n++)
             {
-                EventProcessor eprocessor = new EventProcessor();
-                System.Threading.Thread etProcessThread = new System.Threading.Thread(eprocessor.ProcessEvents);
-                etProcessThread.Start();
+                EventProcessor eventProcessor = new EventProcessor();
+                System.Threading.Thread processThread = new System.Threading.Thread(eventProcessor.ProcessEvents);
+                processThread.Start();
             }
         }
         public static void UpdateProfiles()
@@ -124,8 +124,8 @@ namespace Agent.ProcessMonitor
             FileSystemInfo[] eventDumpFileList;
             lock (syncEventDumpFileRW)
             {
-                DirectoryInfo dteDir = new DirectoryInfo("..\\EventDump\\");
-                eventDumpFileList = dteDir.GetFileSystemInfos("EventDump_*");
+                DirectoryInfo dumpDir = new DirectoryInfo("..\\EventDump\\");
+                eventDumpFileList = dumpDir.GetFileSystemInfos("EventDump_*");
 
                 System.Array.Sort<FileSystemInfo>(eventDumpFileList, delegate(FileSystemInfo a, FileSystemInfo b) { return a.CreationTime.CompareTo(b.CreationTime); });
 
@@ -286,8 +286,8 @@ namespace Agent.ProcessMonitor
                                     Logger.Event.InfoFormat("#>> PROCESSING Event : {0}", JsonAPI.HashtableToJsonString(evt.eventMap));
                                     if (PreProcessor.PreProcessEvent(evt))
                                     {
-                                        bool valdtn = AuditAction.Validate(evt);
-                                        if(valdtn)
+                                        bool validAction = AuditAction.Validate(evt);
+                                        if(validAction)
                                         {
                                         ValidateAndProcessEvent(evt, ProfileType.AuditProfile);
                                         ValidateAndProcessEvent(evt, ProfileType.AlertProfile);
@@ -315,15 +315,15 @@ namespace Agent.ProcessMonitor
                         }
                         else if (listenerQueue.Count > 0)
                         {
-                            EventListener elistener = null;
+                            EventListener eventListener = null;
                             lock (syncListenerQueue)
                             {
-                                elistener = listenerQueue.Dequeue();
+                                eventListener = listenerQueue.Dequeue();
                             }
-                            eventQueue = elistener.GetEvents();
-                            if (elistener.IsDataAvailableForProcessing)
+                            eventQueue = eventListener.GetEvents();
+                            if (eventListener.IsDataAvailableForProcessing)
                             {
-                                RegisterForEventProcessing(elistener);
+                                RegisterForEventProcessing(eventListener);
                             }
                         }
                         if (eventQueue == null || eventQueue.Count == 0)
@@ -368,9 +368,9 @@ namespace Agent.ProcessMonitor
                     try
                     {
                         Event evtCopy = evt.Clone();
-                        ReportProfile rpfValidate = (ReportProfile)pf.Value;
-                        Logger.Event.InfoFormat("MATCHING event with {0} ID : {1}, Event Action : {2}", profileType.ToString(), rpfValidate.ID, (long)evtCopy.eventMap["ActionID"]);
-                        bool isValid = rpfValidate.Validate(evtCopy);
+                        ReportProfile reportProfile = (ReportProfile)pf.Value;
+                        Logger.Event.InfoFormat("MATCHING event with {0} ID : {1}, Event Action : {2}", profileType.ToString(), reportProfile.ID, (long)evtCopy.eventMap["ActionID"]);
+                        bool isValid = reportProfile.Validate(evtCopy);
 
                         if (isValid)
                         {
@@ -380,11 +380,11 @@ namespace Agent.ProcessMonitor
                                 Queue<Event> suspEvents = (Queue<Event>)evtCopy.eventMap["SuspiciousEvents"];
                                 evtCopy.eventMap.Remove("SuspiciousEvents");
                                 foreach (Event se in suspEvents)
-                                    AddEventToAuditDataList(se, rpfValidate.getServerID());
+                                    AddEventToAuditDataList(se, reportProfile.getServerID());
                             }
                             else
-                                AddEventToAuditDataList(evtCopy, rpfValidate.getServerID());
-                            Logger.Event.InfoFormat("@@ Event MATCHED with {0} ID : {1}, Event Action : {2}", profileType.ToString(), rpfValidate.ID, (long)evtCopy.eventMap["ActionID"]);
+                                AddEventToAuditDataList(evtCopy, reportProfile.getServerID());
+                            Logger.Event.InfoFormat("@@ Event MATCHED with {0} ID : {1}, Event Action : {2}", profileType.ToString(), reportProfile.ID, (long)evtCopy.eventMap["ActionID"]);
                         }
 
                     }

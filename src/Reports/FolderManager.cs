@@ -235,8 +235,8 @@ namespace Agent.Reports
             Logger.Driver.Info("cluster attached attach/detach");
             var clusterList = FolderManager.GetVolumesToDetach(); //#Getting the Volumes to detach
             Native.FsMonitor.detachVolumes(clusterList);
-            var voulmesToAttach = FolderManager.GetVolumesToAttach() ;
-            Native.FsMonitor.attachVolumes(voulmesToAttach);
+            var volumesToAttach = FolderManager.GetVolumesToAttach() ;
+            Native.FsMonitor.attachVolumes(volumesToAttach);
             lock (FolderManager.syncRWFolderMap)
             {
                 foreach (KeyValuePair<long, MonitorObject> keyValuePair in FolderManager.folderMap)

@@ -110,14 +110,14 @@ namespace Agent.Reports {
             try {
                 Hashtable _confProfileMap = JsonAPI.JsonToHashtable(profileAsJsonStr);
                 long scheduleID = (long) _confProfileMap["schedule_id"];
-                string sreportStatusFile;
+                string reportStatusFile;
                 lock (fileRWLock) {
-                    sreportStatusFile= @"..\ServerReportStatus\\SCH_" + scheduleID+ @".txt";
-                    Console.WriteLine(sreportStatusFile);
-                    if (System.IO.File.Exists(sreportStatusFile))
+                    reportStatusFile= @"..\ServerReportStatus\\SCH_" + scheduleID+ @".txt";
+                    Console.WriteLine(reportStatusFile);
+                    if (System.IO.File.Exists(reportStatusFile))
                     {
                         Logger.ServerReports.InfoFormat("Reading status file for schedule ID - {0}", scheduleID);
-                        string reportstatusJson = FileAPI.GetFileAsString(sreportStatusFile);
+                        string reportstatusJson = FileAPI.GetFileAsString(reportStatusFile);
                         _confProfileMap.Add("report_status", JsonAPI.JsonToHashtable(reportstatusJson));
                     }
                     else
@@ -223,7 +223,7 @@ namespace Agent.Reports {
         public void GenerateReport(Hashtable inputMap) {
 
             Logger.ServerReports.InfoFormat(JsonAPI.HashtableToJsonString(inputMap));
-            long scheuleId = (long)inputMap["schedule_id"];
+            long scheduleId = (long)inputMap["schedule_id"];
             long TaskId = 0;
             if (ReportProfileManager.isReportInfoInitialized) {
                 if (inputMap.ContainsKey("ReportGenerationID")) {
@@ -237,7 +237,7 @@ namespace Agent.Reports {
                         }
 
                     } else {
-                        OdReportGenerator odrg = (OdReportGenerator)ReportGenerators[scheuleId].Clone();
+                        OdReportGenerator odrg = (OdReportGenerator)ReportGenerators[scheduleId].Clone();
 
                         //perform report genration
                         Logger.ServerReports.InfoFormat("Running report for scheduleID {0} and adding {1} to map", odrg.GetSchedulerID(), TaskId);

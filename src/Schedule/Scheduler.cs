@@ -297,8 +297,8 @@ namespace Agent.Schedule
                 foreach (ScheduleTask task in tasksToRun)
                 {
                     ScheduleTask taskRef = task;
-                    var theThread = new Thread(() => this.TaskExecuteThread(taskRef));
-                    theThread.Start();
+                    var executeThread = new Thread(() => this.TaskExecuteThread(taskRef));
+                    executeThread.Start();
                 }
             }
             catch (Exception ex)

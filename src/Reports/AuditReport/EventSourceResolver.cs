@@ -175,11 +175,11 @@ namespace Agent.Reports.AuditReport
                 UInt32.TryParse(evt.eventMap["LuidLowPart"].ToString(), out luid.LowPart);
             }
 
-            string long_string = (((long)luid.HighPart << 32) | luid.LowPart).ToString();
+            string logonIdString = (((long)luid.HighPart << 32) | luid.LowPart).ToString();
             long logonid = -1;
             try
             {
-                Int64.TryParse(long_string, out logonid);
+                Int64.TryParse(logonIdString, out logonid);
             }
             catch (Exception ex)
             {

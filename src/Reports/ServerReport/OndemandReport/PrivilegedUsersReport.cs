@@ -39,7 +39,7 @@ namespace Agent.Reports.ServerReport.OndemandReport
 
             foreach (FileSystemAccessRule fsar in rules)
             {
-                Hashtable htemp = new Hashtable();
+                Hashtable dtRow = new Hashtable();
                 AccessRights ar = new AccessRights(fsar.FileSystemRights);
                 if (ar.Matches(accessRights) && fsar.AccessControlType.Equals(AccessControlType.Allow))
                 {
@@ -69,19 +69,19 @@ namespace Agent.Reports.ServerReport.OndemandReport
                     }
 
 
-                    htemp.Add("ReportID", this.reportId);
-                    htemp.Add("SecurityPermissions", permissions);
-                    htemp.Add("Sid", fsar.IdentityReference.Value);
+                    dtRow.Add("ReportID", this.reportId);
+                    dtRow.Add("SecurityPermissions", permissions);
+                    dtRow.Add("Sid", fsar.IdentityReference.Value);
                     try
                     {
-                        htemp.Add("UserName", fsar.IdentityReference.Translate(typeof(NTAccount)).Value);
+                        dtRow.Add("UserName", fsar.IdentityReference.Translate(typeof(NTAccount)).Value);
                     }
                     catch (IdentityNotMappedException)
                     {
-                        htemp.Add("UserName", fsar.IdentityReference.Translate(typeof(SecurityIdentifier)).Value);
+                        dtRow.Add("UserName", fsar.IdentityReference.Translate(typeof(SecurityIdentifier)).Value);
                     }
-                    htemp.Add("FileFolderName", file.FullName);
-                    this.AddReportData(htemp, this.serverid);
+                    dtRow.Add("FileFolderName", file.FullName);
+                    this.AddReportData(dtRow, this.serverid);
                 }
             }
         }
