@@ -65,19 +65,19 @@ namespace Agent.Common
 
 		public static String ListToCSV(ICollection objectList)
 		{
-			String str = "";
+			String csvString = "";
 			int count = 0;
 			foreach(String obj in objectList)
 			{
-				str += obj;
+				csvString += obj;
 				if(count != objectList.Count - 1)
 				{
-					str += ", ";
+					csvString += ", ";
 				}
 				count++;
 			}
 
-			return str;
+			return csvString;
 		}
 	}
 }

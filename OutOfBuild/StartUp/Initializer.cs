@@ -178,8 +178,8 @@ namespace Agent.StartUp
                 }
 
                 //Calling the Report Profile Once the All Initialisation is done
-                ReportProfileFetchTaskCb call = new ReportProfileFetchTaskCb();
-                call.TaskToExecute(10001, "Get Report Profile On StartUP", 0);
+                ReportProfileFetchTaskCb profileFetch = new ReportProfileFetchTaskCb();
+                profileFetch.TaskToExecute(10001, "Get Report Profile On StartUP", 0);
 
                 // start remaining schedule tasks on FAP Server Comm thread
                 StartInitialScheduleTasks();

@@ -23,8 +23,8 @@ namespace Agent.Reports
         protected string serverName;
         protected long serverID;
         protected long capServerID;
-        protected FapHashSet<long> referencedProfiles = new FapHashSet<long>();
-        public FapHashSet<long> subShares = new FapHashSet<long>();
+        protected HashSet<long> referencedProfiles = new HashSet<long>();
+        public HashSet<long> subShares = new HashSet<long>();
 
 
         private MonitorObject()

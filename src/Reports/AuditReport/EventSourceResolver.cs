@@ -210,13 +210,13 @@ namespace Agent.Reports.AuditReport
                     {
                         string userName = null;
                         LsaGetLogonSessionData(luidPtr, out securityLogonSessionData);
-                        SECURITY_LOGON_SESSION_DATA securityLogonSessionData1 = (SECURITY_LOGON_SESSION_DATA)Marshal.PtrToStructure(securityLogonSessionData, typeof(SECURITY_LOGON_SESSION_DATA));
-                        if (securityLogonSessionData1.PSiD != System.IntPtr.Zero)
+                        SECURITY_LOGON_SESSION_DATA sessionData = (SECURITY_LOGON_SESSION_DATA)Marshal.PtrToStructure(securityLogonSessionData, typeof(SECURITY_LOGON_SESSION_DATA));
+                        if (sessionData.PSiD != System.IntPtr.Zero)
                         {
-                            userName = Marshal.PtrToStringUni(securityLogonSessionData1.Username.buffer).Trim();
-                            LoginTime = (long)securityLogonSessionData1.LoginTime;
+                            userName = Marshal.PtrToStringUni(sessionData.Username.buffer).Trim();
+                            LoginTime = (long)sessionData.LoginTime;
 
-                            LogonType = securityLogonSessionData1.LogonType;                            
+                            LogonType = sessionData.LogonType;                            
                             if (userName != null && LoginTime > 0
                                 && (LogonType == (long)SECURITY_LOGON_TYPE.Network || LogonType == (long)SECURITY_LOGON_TYPE.NetworkCleartext))
                             {
