@@ -16,7 +16,7 @@ namespace Agent.Communication
     {
         public HttpsMessengerChannel()
         {
-            this.ProtocolName = "https";
+            this.ProtocolName = FapText.HTTPS;
             UpdateUrl();
         }
 

@@ -14,14 +14,14 @@ namespace Agent.Communication
         string serverName;
         public RpcMessengerChannel()
         {
-            ProtocolName = "rpc";
+            ProtocolName = FapText.RPC;
             UpdateServerInfo();
         }
 
         private void UpdateServerInfo()
         {
-            if (FapDataStore.Get("ServerName") != null)
-                serverName = (string)FapDataStore.Get("ServerName");
+            if (FapDataStore.Get(RegText.KEY_FAP_SERVER_NAME) != null)
+                serverName = FapDataStore.Get(RegText.KEY_FAP_SERVER_NAME);
 
             Logger.Msgr.InfoFormat("RpcMessengerChannel.UpdateServerInfo :: SERVER NAME : {0}", serverName);
         }
@@ -30,11 +30,11 @@ namespace Agent.Communication
             JObject agentInfo = new JObject();
             try
             {
-                agentInfo.Add("AgentId", (string)FapDataStore.Get("AgentId"));
-                agentInfo.Add("AgentName", (string)FapDataStore.Get("AgentName"));
-                agentInfo.Add("DomainId", (string)FapDataStore.Get("DomainId"));
-                agentInfo.Add("DomainName", (string)FapDataStore.Get("DomainName"));
-                agentInfo.Add("FapAgentVer", (string)FapDataStore.Get("FapAgentVer"));
+                agentInfo.Add(RegText.KEY_FAP_AGENT_ID, FapDataStore.Get(RegText.KEY_FAP_AGENT_ID));
+                agentInfo.Add(RegText.KEY_FAP_AGENT_NAME, FapDataStore.Get(RegText.KEY_FAP_AGENT_NAME));
+                agentInfo.Add(RegText.KEY_DOMAIN_ID, FapDataStore.Get(RegText.KEY_DOMAIN_ID));
+                agentInfo.Add(RegText.KEY_DOMAIN_NAME, FapDataStore.Get(RegText.KEY_DOMAIN_NAME));
+                agentInfo.Add(FapText.FAP_AGENT_VER, FapDataStore.Get(FapText.FAP_AGENT_VER));
 
 
             }
