@@ -144,9 +144,8 @@ namespace Agent.Services
 
       public static bool InstallAndStartService()
       {
-         bool ret = false;
          FsMonitor.InstallDriverService();
-         ret = StartService();
+         bool ret = StartService();
          if (!ret)
          {
             Logger.Driver.Error("FAILED to start driver service...");
@@ -157,10 +156,8 @@ namespace Agent.Services
 
       public static bool UninstallService()
       {
-         bool ret = false;
          StopService();
-         ret = FsMonitor.UninstallDriverService();
-         return ret;
+         return FsMonitor.UninstallDriverService();
       }
 
       public static int GetErrorCode()

@@ -143,8 +143,7 @@ namespace Agent.ProcessMonitor
            string systemSID = "S-1-5-18";
            bool isSystemEvent = false;
           
-           string sid = null;
-           sid = (string)eventMap[EventProperties.UserSID.ToString()];
+           string sid = (string)eventMap[EventProperties.UserSID.ToString()];
            if (sid == null || sid.Equals(systemSID, StringComparison.OrdinalIgnoreCase))
            {
                isSystemEvent = true;

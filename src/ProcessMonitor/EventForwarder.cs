@@ -34,9 +34,7 @@ namespace Agent.ProcessMonitor
            {
                try
                {
-                   string data = null;
-
-                   data = EventProcessor.GetEvents();
+                   string data = EventProcessor.GetEvents();
 
                    if (data != null)
                    {

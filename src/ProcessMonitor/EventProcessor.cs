@@ -279,8 +279,7 @@ namespace Agent.ProcessMonitor
                     {
                         try
                         {
-                            Event evt = null;
-                            evt = eventQueue.Dequeue();
+                            Event evt = eventQueue.Dequeue();
                             if (evt != null)
                             {
                                     Logger.Event.InfoFormat("#>> PROCESSING Event : {0}", JsonAPI.HashtableToJsonString(evt.eventMap));

@@ -187,8 +187,7 @@ namespace Agent.Reports {
                 Hashtable paramHT = JsonAPI.JsonToHashtable(confAsJsonStr);
 
                 if (paramHT.ContainsKey("Server_Reports_Configuration")) {
-                    Hashtable rptProfileMap = new Hashtable();
-                    rptProfileMap = JsonAPI.JsonToHashtable(paramHT["Server_Reports_Configuration"].ToString());
+                    Hashtable rptProfileMap = JsonAPI.JsonToHashtable(paramHT["Server_Reports_Configuration"].ToString());
                     foreach (DictionaryEntry valuepair in rptProfileMap) {
                         string confFileAsJsonStr = valuepair.Value.ToString();
                        

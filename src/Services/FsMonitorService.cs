@@ -147,9 +147,8 @@ namespace Agent.Services
 
         public static bool InstallAndStartService()
         {
-            bool ret = false;
             FsMonitor.InstallDriverService();
-            ret = FsMonitorService.StartService();
+            bool ret = FsMonitorService.StartService();
             if (!ret)
             {
                 Logger.Driver.Error("FAILED to start driver service...");
@@ -160,11 +159,8 @@ namespace Agent.Services
 
         public static bool UninstallService()
         {
-            bool result = false;
             StopService();
-            result = FsMonitor.UninstallDriverService();
-
-            return result;
+            return FsMonitor.UninstallDriverService();
         }
 
         public static int GetErrorCode()

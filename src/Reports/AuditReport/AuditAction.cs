@@ -24,8 +24,7 @@ namespace Agent.Reports.AuditReport
 
         public static bool Validate(Agent.ProcessMonitor.Event evt)
         {
-            bool result = false;
-            result = DirectEvent(evt);
+            bool result = DirectEvent(evt);
             if (!result)
             {
                 result = FileMovedOrRenamed(evt);

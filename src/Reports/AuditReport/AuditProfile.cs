@@ -19,8 +19,7 @@ namespace Agent.Reports.AuditReport
 
         public override bool Validate(Event evt)
         {
-            bool result = true;
-            result = base.Validate(evt);
+            bool result = base.Validate(evt);
             if (result)
             {
                 SetProfileData(evt);

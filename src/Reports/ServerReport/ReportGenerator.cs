@@ -416,8 +416,7 @@ namespace Agent.Reports.ServerReport
                         IEnumerable<System.IO.DirectoryInfo> childDirectories = parentDirectory.GetDirectories();
                         foreach (System.IO.DirectoryInfo childDirectory in childDirectories)
                             {
-                            Hashtable childResult = new Hashtable();
-                            childResult = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);
+                            Hashtable childResult = LoopThroughFiles(childDirectory, inputMap, parentSublevel + 1);
                             lock (thisLock)
                                 {
                                 reportObject.AccumulateChildDirectoryProperties(childResult, result);
