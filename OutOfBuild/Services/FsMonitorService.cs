@@ -227,7 +227,7 @@ namespace Agent.Services
          }
          catch (Exception ex)
          {
-            Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorService : {0}", ex);
+            Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorService.SetupFsMonitorService : {0}", ex);
          }
 
          if (status == true)

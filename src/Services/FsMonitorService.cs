@@ -230,7 +230,7 @@ namespace Agent.Services
             }
             catch (Exception e)
             {
-                Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorSevice.SetupFsMonitorService : {0}", e);
+                Logger.Driver.InfoFormat("EXCEPTION :: FsMonitorService.SetupFsMonitorService : {0}", e);
             }
 
             if (ret)
